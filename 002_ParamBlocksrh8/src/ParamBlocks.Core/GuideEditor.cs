@@ -168,7 +168,7 @@ public sealed class GuideEditor {
             return failed;
         }
         EndSession();
-        return _engine.Update(InstanceId, changes: null, guides, editable: false);
+        return _engine.Update(InstanceId, values: null, guides, rebuild: false);
     }
 
     public void Cancel() => EndSession();
