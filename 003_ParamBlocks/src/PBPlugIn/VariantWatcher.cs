@@ -57,7 +57,7 @@ namespace ParamBlocks
 
                 // what the block carries must differ from what its geometry now is, otherwise the
                 // change is the plug-in's own regeneration landing on the definition it just wrote
-                VariantRecord v = PBEngine.ReadVariant(idef, ref baseline);
+                VariantRecord v = PBEngine.ReadVariant(idef, out baseline);
                 if (v == null || !PBEngine.IsVariantEdited(idef, v))
                     continue;
 

@@ -15,7 +15,7 @@ internal static class ParamEditors
     {
         switch (row.Kind)
         {
-        case InputKind.Dropdown:
+        case InputKind.Choice:
         {
             var dd = new DropDown();
             if (row.Varies) dd.Items.Add(new ListItem { Text = "(varies)", Key = VariesKey });

@@ -48,7 +48,7 @@ namespace ParamBlocks.Commands
             string reason = null;
             foreach (var inst in instances)
             {
-                var ids = engine.ExtractGeometry(inst.Id, param, null, ref reason);
+                var ids = engine.ExtractGeometry(inst.Id, param, null, out reason);
                 if (ids == null) RhinoApp.WriteLine("PBExtract: " + reason);
                 else pieces.AddRange(ids);
             }

@@ -32,7 +32,7 @@ namespace ParamBlocks.Commands
 
             // Parameters present on ALL the selected blocks, by name.
             var names = defs.Select(f => engine.SignatureOf(f).Inputs
-                                .Where(i => i.Kind != InputKind.GeometryList).Select(i => i.NickName))
+                                .Where(i => i.Kind != InputKind.Geometry).Select(i => i.NickName))
                             .Aggregate((a, b) => a.Intersect(b)).ToList();
             if (names.Count == 0) return CommandHelpers.Fail("The selected blocks share no parameters.");
 
@@ -45,7 +45,7 @@ namespace ParamBlocks.Commands
             var input = engine.SignatureOf(defs[0]).FindInput(name);
             var getValue = new GetString();
             var range = input.Kind == InputKind.Choice ? string.Join(", ", input.Choices.Select(c => c.Label))
-                      : input.Kind == InputKind.Bool ? "true/false"
+                      : input.Kind == InputKind.Boolean ? "true/false"
                       : input.Kind == InputKind.Text || double.IsNaN(input.Min) ? input.Kind.ToString().ToLowerInvariant()
                       : input.Min.ToString(System.Globalization.CultureInfo.InvariantCulture) + "–" + input.Max.ToString(System.Globalization.CultureInfo.InvariantCulture);
             getValue.SetCommandPrompt("Value for " + name + " (" + range + ")");
