@@ -1,5 +1,11 @@
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Parameters;
+using Grasshopper.Kernel.Special;
 using ParamBlocks.Core;
 using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.UI;
 
 namespace ParamBlocks.Tests;
 
@@ -57,5 +63,235 @@ public class CommandTests
         Assert.Contains("Variants (hidden block definitions): 1, 0 unused", info);
         Assert.Contains("Native layer: ", info);
         Assert.Equal(Diagnostics.Text(RhinoDoc.ActiveDoc), new Eto.Forms.Clipboard().Text);
+    }
+
+    static InstanceObject Block(Guid id) => (InstanceObject)RhinoDoc.ActiveDoc.Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = true }).First(o => o.Id == id);
+
+    static void Import(string path = null) => Host.Run($"_-PBImport \"{path ?? Host.SampleFile()}\"");
+
+    [Fact]
+    public void ExportWritesTheImportedBytes()
+    {
+        Host.NewDoc();
+        Import();
+        var output = Path.Combine(Directory.CreateTempSubdirectory("pb").FullName, "out.gh");
+        Assert.Contains("Exported \"Sample\" v1 to", Host.Run($"_-PBExport Sample \"{output}\""));
+        Assert.Equal(SolverTests.SampleBytes, File.ReadAllBytes(output));
+    }
+
+    /// <summary>Version 2: Label renamed to Caption, Flip a number instead of a toggle.</summary>
+    static string Version2() => Host.SampleFile(d =>
+    {
+        var meta = d.Objects.OfType<GH_Panel>().First(p => p.NickName == "META");
+        meta.UserText = meta.UserText.Replace("version: 1", "version: 2");
+        d.Objects.OfType<GH_Panel>().First(p => p.NickName == "Label").NickName = "Caption";
+        var flip = d.Objects.OfType<GH_BooleanToggle>().Single();
+        var number = new Param_Integer { NickName = "Flip", InstanceGuid = flip.InstanceGuid };
+        number.SetPersistentData(7);
+        d.Objects[d.Objects.IndexOf(flip)] = number;
+    }, "v2.gh");
+
+    [Fact]
+    public void UpdateMigratesBlocksToTheNewVersion()
+    {
+        Host.NewDoc();
+        Import();
+        var kept = Host.Insert();
+        var failing = Host.Insert();
+        Host.Select(kept.Id);
+        Host.Run("_-PBSet Size 2");
+        Host.Select(failing.Id);
+        Host.Run("_-PBSet Size 0");
+        var output = Host.Run($"_-PBUpdate \"{Version2()}\"");
+        Assert.Contains("Label: not in Sample v2", output);
+        Assert.Contains("Flip: changed kind, using the new default", output);
+        Assert.Contains("1 blocks updated, 1 failed (kept their previous version)", output);
+        var v2 = Host.Engine.Registry.Latest(Host.Engine.Registry.Definitions[0].Id)!;
+        var records = Host.Blocks.ToDictionary(b => b.Block.Id, b => b.Record);
+        Assert.Equal(v2.ContentHash, records[kept.Id].DefinitionHash);
+        Assert.Equal((2.0, 7), ((double)records[kept.Id].Params["Size"], (int)records[kept.Id].Params["Flip"]));
+        Assert.False(records[kept.Id].Params.ContainsKey("Label"));
+        Assert.Equal("Sample path", records[kept.Id].Params["Caption"]);
+        Assert.NotEqual(v2.ContentHash, records[failing.Id].DefinitionHash);
+    }
+
+    [Fact]
+    public void InsertPlacesTheSolvedVariant()
+    {
+        var doc = Host.NewDoc();
+        doc.ModelUnitSystem = UnitSystem.Centimeters;
+        Import();
+        Host.Run("_-PBInsert Sample Scale 2 Angle 90 10,0,0");
+        var block = Host.Blocks.Single().Block;
+        var box = Host.Box(block);
+        Assert.Equal((-0.0, 10.0, 0.0, 20.0), (Math.Round(box.Min.X, 9), Math.Round(box.Max.X, 9), Math.Round(box.Min.Y, 9), Math.Round(box.Max.Y, 9)));
+        Assert.Equal(1.0, Host.Blocks.Single().Record.Params["Size"]);
+        Host.Run("_-PBInsert Sample 0,0,0");
+        Assert.Equal(2, Host.Blocks.Select(b => b.Block.InstanceDefinition.Index).Count(i => i == block.InstanceDefinition.Index));
+        Assert.Contains("No Parametric Block Definition named 'Nope'", Host.Run("_-PBInsert Nope"));
+        Assert.Equal(2, Host.Blocks.Count);
+    }
+
+    [Fact]
+    public void SetUpdatesClampsAndMarksFailuresStale()
+    {
+        Host.NewDoc();
+        Import();
+        var block = Host.Insert();
+        Host.Select(block.Id);
+        Host.Run("_-PBSet size 3");
+        Assert.Equal(300, Host.Box(block).Max.X, 6);
+        Assert.Contains("PBSet warning: Size: 9 adjusted to 5", Host.Run("_-PBSet Size 9"));
+        Assert.Equal(500, Host.Box(block).Max.X, 6);
+        Assert.Contains("PBSet error: Scale: Scale factor is zero", Host.Run("_-PBSet Size 0"));
+        Assert.Equal(500, Host.Box(block).Max.X, 6);
+        Assert.Equal("stale", block.Attributes.GetUserString("PB.State"));
+        Assert.Contains("Unknown parameter 'Depth'", Host.Run("_-PBSet Depth 1"));
+    }
+
+    [Fact]
+    public void RegenerateRestoresAVariantEditedBehindThePlugIn()
+    {
+        var doc = Host.NewDoc();
+        Import();
+        var block = Host.Insert();
+        var computed = Host.Box(block).Max;
+        doc.InstanceDefinitions.ModifyGeometry(block.InstanceDefinition.Index, new[] { new Point(new Point3d(7, 7, 7)) }, null);
+        Assert.Contains("Regenerated 1 blocks (1 variants)", Host.Run("_PBRegenerate All"));
+        Assert.Equal(computed, Host.Box(block).Max);
+        Host.Select(block.Id);
+        Assert.Contains("Regenerated 1 blocks", Host.Run("_PBRegenerate"));
+    }
+
+    [Fact]
+    public void ExtractAddsTheGuidesSelected()
+    {
+        var doc = Host.NewDoc();
+        Import();
+        Host.Run("_-PBInsert Sample Angle 90 10,0,0");
+        Host.Select(Host.Blocks.Single().Block.Id);
+        Assert.Contains("Extracted 1 object(s) from 1 block(s)", Host.Run("_-PBExtract Path"));
+        var curve = (Curve)doc.Objects.GetSelectedObjects(false, false).Single().Geometry;
+        Assert.Equal(new Point3d(10, 100, 0), new Point3d(Math.Round(curve.Points[1].X, 9), Math.Round(curve.Points[1].Y, 9), 0));
+    }
+
+    [Fact]
+    public void DetachMakesAnOrdinaryBlock()
+    {
+        var doc = Host.NewDoc();
+        Import();
+        var block = Host.Insert();
+        var variant = block.InstanceDefinition;
+        Host.Select(block.Id);
+        Assert.Contains("Detached as block \"Sample Sample path 1 Round\".", Host.Run("_PBDetach"));
+        var detached = (InstanceObject)doc.Objects.FindId(block.Id);
+        Assert.Equal("Sample Sample path 1 Round", detached.InstanceDefinition.Name);
+        Assert.False(PBEngine.IsPBInstance(detached));
+        Assert.DoesNotContain(detached.Attributes.GetUserStrings().AllKeys, k => k!.StartsWith("PB."));
+        Assert.True(variant.IsDeleted);
+        Host.Select(Host.Insert().Id);
+        Assert.Contains("Detached as block \"Sample Sample path 1 Round (2)\".", Host.Run("_PBDetach"));
+    }
+
+    [Fact]
+    public void SelectSimilarMatchesValuesAndState()
+    {
+        var doc = Host.NewDoc();
+        Import();
+        var a = Host.Insert();
+        var b = Host.Insert();
+        var c = Host.Insert();
+        Host.Select(b.Id);
+        Host.Run("_-PBSet Size 2");
+        Host.Select(c.Id);
+        Host.Run("_-PBSet Size 0");
+        Host.Select(a.Id);
+        Assert.Contains("Selected 3 block(s).", Host.Run("_PBSelectSimilar Enter"));
+        Host.Select(a.Id);
+        Assert.Contains("Selected 2 block(s).", Host.Run("_PBSelectSimilar Match SameValues Enter"));
+        Assert.Equal(new[] { a.Id, c.Id }.Order(), doc.Objects.GetSelectedObjects(false, false).Select(o => o.Id).Order());
+        Host.Select(a.Id);
+        Host.Run("_PBSelectSimilar State Stale Enter");
+        Assert.Equal(c.Id, doc.Objects.GetSelectedObjects(false, false).Single().Id);
+    }
+
+    [Fact]
+    public void EditGuidesOnTheEditLayer()
+    {
+        var doc = Host.NewDoc();
+        Import();
+        var block = Host.Insert();
+        var other = doc.Layers[OutputLayers.Ensure(doc, "Other")];
+        Host.Select(block.Id);
+        Host.Run("_-PBEdit Path");
+        var edit = doc.Layers.Single(l => l.Name == "Parametric block (editing)" && !l.IsDeleted);
+        Assert.True(Block(block.Id).IsHidden);
+        Assert.True(other.IsLocked && doc.Layers[0].IsLocked && !edit.IsLocked);
+        Assert.Equal(edit.Index, doc.Layers.CurrentLayerIndex);
+        Assert.Single(doc.Objects.FindByLayer(edit));
+
+        Host.Run("_SelAll _Delete");
+        Assert.Contains("the edited geometry produces nothing", Host.Run("_PBEditDone"));
+        Assert.True(Block(block.Id).IsHidden);
+        Host.Run("_Line 0,0,0 0,80,0");
+        Assert.Contains("Sample updated.", Host.Run("_PBEditDone"));
+        Assert.False(Block(block.Id).IsHidden);
+        Assert.Equal(80, Host.Box(Block(block.Id)).Max.Y, 6);
+        Assert.Equal(new Point3d(0, 80, 0), Host.Blocks.Single().Record.Guides["Path"].Single().Points[1]);
+        Assert.True(edit.IsDeleted);
+        Assert.False(other.IsLocked || doc.Layers[0].IsLocked);
+        Assert.Equal(0, doc.Layers.CurrentLayerIndex);
+
+        Host.Select(block.Id);
+        Host.Run("_-PBEdit Path _SelAll _Delete _PBEditCancel");
+        Assert.Equal(new Point3d(0, 80, 0), Host.Blocks.Single().Record.Guides["Path"].Single().Points[1]);
+        Assert.False(Block(block.Id).IsHidden || doc.Layers[0].IsLocked);
+        Assert.Equal(1, doc.Objects.Count);
+    }
+
+    [Fact]
+    public void EditWithoutGeometryParametersAsksForThePropertiesPage()
+    {
+        Host.NewDoc();
+        Import(Host.SampleFile(d => d.Objects.OfType<GH_Group>().First(g => g.NickName == "PB:IN").ObjectIDs.RemoveAt(4), "Fixed.gh"));
+        var block = Host.Insert();
+        Host.Select(block.Id);
+        Host.Run("_-PBEdit");
+        Assert.Null(EditMode.Current);
+        Assert.True(Panels.IsPanelVisible(PanelIds.ObjectProperties));
+        Assert.Equal(block.Id, RhinoDoc.ActiveDoc.Objects.GetSelectedObjects(false, false).Single().Id);
+    }
+
+    [Fact]
+    public void PurgeRemovesUnusedVariants()
+    {
+        var doc = Host.NewDoc();
+        Import();
+        Host.Insert();
+        var unused = Host.Insert("Scale 3");
+        Host.Run("_-PBInsert Sample 5,0,0");
+        Host.Select(Host.Blocks.Last().Block.Id);
+        Host.Run("_-PBSet Size 4 _SelNone");
+        var variant = Host.Blocks.Last().Block.InstanceDefinition;
+        Host.Select(Host.Blocks.Last().Block.Id);
+        Host.Run("_Delete");
+        Assert.Contains("Removed 1 unused variant(s).", Host.Run("_PBPurge"));
+        Assert.True(variant.IsDeleted);
+        Assert.Single(Host.Engine.Variants());
+    }
+
+    [Fact]
+    public void DeleteRefusesADefinitionInUse()
+    {
+        Host.NewDoc();
+        Import();
+        var block = Host.Insert();
+        Assert.Contains("\"Sample\" is used by 1 block(s)", Host.Run("_-PBDelete Sample"));
+        Assert.Single(Host.Engine.Registry.Definitions);
+        Host.Select(block.Id);
+        Host.Run("_Delete");
+        Assert.Contains("Removed \"Sample\" from this document.", Host.Run("_-PBDelete Sample"));
+        Assert.Empty(Host.Engine.Registry.Definitions);
+        Assert.Empty(Host.Engine.Variants());
     }
 }

@@ -382,7 +382,7 @@ namespace Rhino.DocObjects.Tables
         public bool Select(Guid objectId)
         {
             var obj = FindId(objectId);
-            if (obj == null || obj.IsHidden) return false;
+            if (obj == null || obj.IsHidden || _doc.Layers[obj.Attributes.LayerIndex] is { IsLocked: true }) return false;
             obj.Selected = true;
             return true;
         }
