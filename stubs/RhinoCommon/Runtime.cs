@@ -169,9 +169,17 @@ namespace Rhino.PlugIns
     public abstract class PlugIn
     {
         internal static readonly List<PlugIn> Loaded = new();
+        static readonly Dictionary<Guid, PersistentSettings> s_settings = new();
 
         public Guid Id { get; private set; }
-        public PersistentSettings Settings { get; } = new();
+        public PersistentSettings Settings => GetPluginSettings(Id, false);
+
+        /// <summary>A plug-in's settings, which exist before it is loaded.</summary>
+        public static PersistentSettings GetPluginSettings(Guid plugInId, bool load)
+        {
+            if (!s_settings.TryGetValue(plugInId, out var settings)) s_settings[plugInId] = settings = new PersistentSettings();
+            return settings;
+        }
         public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
@@ -211,7 +219,10 @@ namespace Rhino.PlugIns
         {
             plugInId = Guid.Empty;
             if (!File.Exists(path)) return false;
-            var assembly = Assembly.LoadFrom(path);
+            // into the load context of this Rhino, so that a second Rhino in its own context loads its own copy
+            var context = System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(PlugIn).Assembly)!;
+            var name = Path.GetFileNameWithoutExtension(path);
+            var assembly = context.Assemblies.FirstOrDefault(a => a.GetName().Name == name) ?? context.LoadFromAssemblyPath(Path.GetFullPath(path));
             var type = assembly.GetTypes().FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract);
             if (type == null) return false;
             if (Loaded.FirstOrDefault(p => p.GetType() == type) is { } loaded) { plugInId = loaded.Id; return true; }
