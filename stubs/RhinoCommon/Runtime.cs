@@ -13,6 +13,7 @@ namespace Rhino
     {
         static readonly List<(Delegate Method, object[] Args)> s_invokes = new();
         static readonly LinkedList<(string Text, bool Quoted)> s_tokens = new();
+        static readonly LinkedList<(string Text, bool Quoted)> s_typed = new();
         static readonly HashSet<string> s_plugInObjects = new(StringComparer.OrdinalIgnoreCase);
 
         public static Version Version => new(8, 0);
@@ -68,7 +69,14 @@ namespace Rhino
                 s_tokens.RemoveFirst();
                 ok &= Command.Run(name);
             }
+            s_typed.Clear();
             return ok;
+        }
+
+        /// <summary>What the user types at the command line while the next script's command waits for input.</summary>
+        public static void SendKeystrokes(string characters, bool appendReturn)
+        {
+            foreach (var t in Tokenize(characters)) s_typed.AddLast(t);
         }
 
         static IEnumerable<(string, bool)> Tokenize(string script)
@@ -95,9 +103,10 @@ namespace Rhino
         /// <summary>The next answer to a prompt, "_" stripped when unquoted; null when none is left.</summary>
         internal static string NextToken()
         {
-            if (s_tokens.Count == 0) return null;
-            var (text, quoted) = s_tokens.First!.Value;
-            s_tokens.RemoveFirst();
+            var tokens = s_tokens.Count > 0 ? s_tokens : s_typed;
+            if (tokens.Count == 0) return null;
+            var (text, quoted) = tokens.First!.Value;
+            tokens.RemoveFirst();
             return quoted ? text : text.TrimStart('_');
         }
     }
