@@ -316,4 +316,32 @@ public class ScreenTests
         Assert.Null(EditMode.Current);
         Assert.Single(Host.Blocks.Single().Record.Guides["Path"]);
     }
+
+    [Fact]
+    public void NumberBoxCommitsStepsAtOnceAndTypingWhenDone()
+    {
+        var doc = Host.NewDoc();
+        Import();
+        var block = Host.Insert();
+        Host.Select(block.Id);
+        var size = Find<NumericStepper>((Panel)Page(doc, out _).PageControl);
+        double Size() => (double)Host.Blocks.Single().Record.Params["Size"];
+
+        size.RaiseKeyDown(Keys.Up);
+        size.Value = 2;
+        Assert.Equal(2.0, Size());
+        size.RaiseKeyDown(Keys.None);
+        size.Value = 3;
+        Assert.Equal(2.0, Size());
+        size.RaiseLostFocus();
+        Assert.Equal(3.0, Size());
+        size.RaiseKeyDown(Keys.None);
+        size.Value = 4;
+        size.RaiseKeyDown(Keys.Enter);
+        Assert.Equal(4.0, Size());
+        Host.Select(block.Id);
+        Host.Run("_-PBSet Size 1");
+        size.RaiseLostFocus();
+        Assert.Equal(1.0, Size());
+    }
 }

@@ -27,7 +27,6 @@ public class KeyEventArgs : EventArgs
 {
     public KeyEventArgs(Keys key) { Key = key; }
     public Keys Key { get; }
-    public bool Handled { get; set; }
 }
 
 public class MouseEventArgs : EventArgs { }
@@ -110,7 +109,6 @@ public class Scrollable : Panel
 public class Drawable : Panel
 {
     public event EventHandler<PaintEventArgs> Paint;
-    public void Invalidate() => Paint?.Invoke(this, new PaintEventArgs(new Graphics()));
 }
 
 public class Splitter : Container
@@ -372,7 +370,6 @@ public class GridView : Control
 
     public event EventHandler<EventArgs> SelectionChanged;
     public event EventHandler<EventArgs> CellDoubleClick;
-    public void PerformCellDoubleClick() => CellDoubleClick?.Invoke(this, EventArgs.Empty);
 }
 
 public abstract class MenuItem
@@ -455,7 +452,6 @@ public class ModalEventArgs : EventArgs
 {
     public Window Dialog { get; internal set; }
     public string Text { get; internal set; }
-    public MessageBoxButtons Buttons { get; internal set; }
     public DialogResult Result { get; set; }
 }
 
@@ -503,7 +499,6 @@ public static class MessageBox
         var e = new ModalEventArgs
         {
             Text = text,
-            Buttons = buttons,
             Result = buttons switch { MessageBoxButtons.YesNo => DialogResult.No, MessageBoxButtons.OK => DialogResult.Ok, _ => DialogResult.Cancel },
         };
         Modal.Raise(e);

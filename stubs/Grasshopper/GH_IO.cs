@@ -21,7 +21,6 @@ public interface GH_IReader
     bool ItemExists(string name, int index);
     int GetInt32(string name);
     int GetInt32(string name, int index);
-    double GetDouble(string name);
     decimal GetDecimal(string name);
     bool GetBoolean(string name);
     string GetString(string name);
@@ -36,7 +35,6 @@ public interface GH_IWriter
     GH_IWriter CreateChunk(string name, int index);
     void SetInt32(string name, int value);
     void SetInt32(string name, int index, int value);
-    void SetDouble(string name, double value);
     void SetDecimal(string name, decimal value);
     void SetBoolean(string name, bool value);
     void SetString(string name, string value);
@@ -68,7 +66,6 @@ public sealed class GH_Chunk : GH_IReader, GH_IWriter
     public bool ItemExists(string name, int index) => _items.Any(i => i.Name == name && i.Index == index);
     public int GetInt32(string name) => GetInt32(name, -1);
     public int GetInt32(string name, int index) => int.Parse(Raw(name, index), CultureInfo.InvariantCulture);
-    public double GetDouble(string name) => double.Parse(Raw(name, -1), CultureInfo.InvariantCulture);
     public decimal GetDecimal(string name) => decimal.Parse(Raw(name, -1), NumberStyles.Float, CultureInfo.InvariantCulture);
     public bool GetBoolean(string name) => bool.Parse(Raw(name, -1));
     public string GetString(string name) => GetString(name, -1);
@@ -92,7 +89,6 @@ public sealed class GH_Chunk : GH_IReader, GH_IWriter
 
     public void SetInt32(string name, int value) => SetInt32(name, -1, value);
     public void SetInt32(string name, int index, int value) => Set(name, index, value.ToString(CultureInfo.InvariantCulture));
-    public void SetDouble(string name, double value) => Set(name, -1, value.ToString("R", CultureInfo.InvariantCulture));
     public void SetDecimal(string name, decimal value) => Set(name, -1, value.ToString(CultureInfo.InvariantCulture));
     public void SetBoolean(string name, bool value) => Set(name, -1, value ? "true" : "false");
     public void SetString(string name, string value) => SetString(name, -1, value);

@@ -53,8 +53,6 @@ namespace Grasshopper.Kernel
     public class GH_DocumentServer
     {
         readonly List<GH_Document> _documents = new();
-        public int DocumentCount => _documents.Count;
-        public GH_Document this[int index] => _documents[index];
         public void AddDocument(GH_Document document) => _documents.Add(document);
     }
 
@@ -225,12 +223,12 @@ namespace Grasshopper.Kernel
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) => _messages.Where(m => m.Level == level).Select(m => m.Text).ToList();
         public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => _messages.Add((level, text));
         public void ClearRuntimeMessages() => _messages.Clear();
-        public bool Expired { get; private set; }
-        public void ExpireSolution(bool recompute) => Expired = true;
+        /// <summary>Every solution recomputes all objects, so nothing is kept.</summary>
+        public void ExpireSolution(bool recompute) { }
 
         /// <summary>Computes this object's output once per solution.</summary>
         internal abstract void Solve(Func<IGH_Param, IGH_Structure> collect);
-        internal virtual void ClearData() { ClearRuntimeMessages(); Expired = false; }
+        internal virtual void ClearData() => ClearRuntimeMessages();
     }
 
     internal interface IOwnedParam
@@ -408,7 +406,6 @@ namespace Grasshopper.Kernel
         public IList<IGH_DocumentObject> Objects => _objects;
         public bool Enabled { get; set; } = true;
         public string FilePath { get; set; }
-        public bool IsDisposed { get; private set; }
 
         public bool AddObject(IGH_DocumentObject obj, bool update, int index = -1)
         {
@@ -511,7 +508,7 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public void Dispose() { IsDisposed = true; _objects.Clear(); }
+        public void Dispose() => _objects.Clear();
     }
 }
 

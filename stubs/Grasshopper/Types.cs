@@ -79,7 +79,12 @@ namespace Grasshopper.Kernel.Types
         public override bool CastFrom(object source)
         {
             var v = Unwrap(source);
-            if (v is string s) return bool.TryParse(s, out var b) && (Value = b) == b;
+            if (v is string s)
+            {
+                if (!bool.TryParse(s, out var b)) return false;
+                Value = b;
+                return true;
+            }
             try { Value = Convert.ToBoolean(v, CultureInfo.InvariantCulture); return true; }
             catch (Exception e) when (e is FormatException or InvalidCastException) { return false; }
         }
@@ -190,7 +195,6 @@ namespace Grasshopper.Kernel.Data
     public interface IGH_Structure
     {
         IEnumerable<IGH_Goo> AllData(bool skipNulls);
-        int DataCount { get; }
     }
 
     public class GH_Structure<T> : IGH_Structure where T : class, IGH_Goo
@@ -198,7 +202,6 @@ namespace Grasshopper.Kernel.Data
         readonly List<T> _items = new();
         public void Append(T item) => _items.Add(item);
         public void Clear() => _items.Clear();
-        public int DataCount => _items.Count;
         public IEnumerable<IGH_Goo> AllData(bool skipNulls) => _items.Where(i => !skipNulls || i != null).ToList();
     }
 }

@@ -212,7 +212,6 @@ namespace Rhino.DocObjects
         public bool GripsOn { get; set; }
         internal bool Selected { get; set; }
         public virtual ObjectType ObjectType => Geometry?.ObjectType ?? ObjectType.None;
-        public int IsSelected(bool checkSubObjects) => Selected ? 2 : 0;
     }
 
     public class InstanceObject : RhinoObject

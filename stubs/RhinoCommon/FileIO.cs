@@ -12,7 +12,6 @@ namespace Rhino.FileIO
 {
     public class FileWriteOptions
     {
-        public bool WriteSelectedObjectsOnly { get; set; }
     }
 
     public class FileReadOptions

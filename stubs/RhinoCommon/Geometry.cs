@@ -15,7 +15,6 @@ public struct Point3d
     public static Point3d Origin => new(0, 0, 0);
     public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Point3d operator +(Point3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-    public double DistanceTo(Point3d other) => (this - other).Length;
 
     public static bool TryParse(string text, out Point3d point)
     {
@@ -232,7 +231,6 @@ public abstract class Curve : GeometryBase
 {
     protected Curve(IEnumerable<Point3d> points) : base(points) { }
     public override ObjectType ObjectType => ObjectType.Curve;
-    public double GetLength() => Points.Zip(Points.Skip(1), (a, b) => a.DistanceTo(b)).Sum();
 }
 
 public class PolylineCurve : Curve

@@ -134,9 +134,6 @@ namespace Rhino.Commands
 
     public class CommandEventArgs : EventArgs
     {
-        internal CommandEventArgs(string name, Result result) { CommandEnglishName = name; CommandResult = result; }
-        public string CommandEnglishName { get; }
-        public Result CommandResult { get; }
     }
 
     public abstract class Command
@@ -158,12 +155,11 @@ namespace Rhino.Commands
             if (name.StartsWith("-", StringComparison.Ordinal)) { mode = RunMode.Scripted; name = name[1..].TrimStart('_'); }
             var command = Registered.FirstOrDefault(c => string.Equals(c.EnglishName, name, StringComparison.OrdinalIgnoreCase));
             if (command == null) { RhinoApp.WriteLine("Unknown command: " + token); return false; }
-            Result result;
             RunSerial++;
             s_running++;
-            try { result = command.RunCommand(RhinoDoc.ActiveDoc, mode); }
+            try { command.RunCommand(RhinoDoc.ActiveDoc, mode); }
             finally { s_running--; }
-            EndCommand?.Invoke(command, new CommandEventArgs(command.EnglishName, result));
+            EndCommand?.Invoke(command, new CommandEventArgs());
             return true;
         }
     }

@@ -133,9 +133,8 @@ namespace Rhino.UI
 
     public static class StatusBar
     {
-        public static string MessagePane { get; private set; }
-        public static void SetMessagePane(string message) => MessagePane = message;
-        public static void ClearMessagePane() => MessagePane = null;
+        public static void SetMessagePane(string message) { }
+        public static void ClearMessagePane() { }
         public static int ShowProgressMeter(int lowerLimit, int upperLimit, string label, bool embedLabel, bool showPercentComplete) => 1;
         public static int UpdateProgressMeter(int position, bool absolute) => 1;
         public static void HideProgressMeter() { }
