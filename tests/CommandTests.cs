@@ -16,8 +16,10 @@ public class CommandTests
     public void ImportReportsCountsAndRefusesBrokenFiles()
     {
         var doc = Host.NewDoc();
-        var path = Host.SampleFile();
-        Assert.Contains("Imported Parametric Block Definition \"Sample\" v1 (mm): 5 parameters, 1 outputs.", Host.Run($"_-PBImport \"{path}\""));
+        var path = Host.SampleWithLibrary();
+        var imported = Host.Run($"_-PBImport \"{path}\"");
+        Assert.Contains("Imported Parametric Block Definition \"Sample\" v1 (mm): 5 parameters, 1 outputs.", imported);
+        Assert.Contains("  depends on Looms 1.2 (Weaver, 0badc0de-0000-4000-8000-0000000000aa)", imported);
         Assert.Contains("Already in the document", Host.Run($"_-PBImport \"{path}\""));
         Assert.Single(Host.Engine.Registry.Definitions);
 

@@ -40,6 +40,14 @@ public static class Host
         return path;
     }
 
+    /// <summary>The sample, listing a Grasshopper library it depends on.</summary>
+    public static string SampleWithLibrary()
+    {
+        var path = SampleFile(null, "Lib.gh");
+        File.WriteAllText(path, File.ReadAllText(path).Replace("  }\n}", "  }\n  GHALibraries {\n    Count = 1\n    Library 0 {\n      Id = 0badc0de-0000-4000-8000-0000000000aa\n      Name = Looms\n      Version = 1.2\n      Author = Weaver\n    }\n  }\n}"));
+        return path;
+    }
+
     public static PBEngine Engine => ParamBlocksPlugin.Instance.EngineFor(RhinoDoc.ActiveDoc);
 
     public static List<(InstanceObject Block, InstanceRecord Record)> Blocks => Engine.Instances().ToList();

@@ -39,8 +39,7 @@ public class ScreenTests
     public void ManagerPanelListsDefinitionsAndRunsItsCommands()
     {
         var doc = Host.NewDoc();
-        var withLibrary = Host.SampleFile(null, "Lib.gh");
-        File.WriteAllText(withLibrary, File.ReadAllText(withLibrary).Replace("  }\n}", "  }\n  GHALibraries {\n    Count = 1\n    Library 0 {\n      Id = 0badc0de-0000-4000-8000-0000000000aa\n      Name = Looms\n      Version = 1.2\n      Author = Weaver\n    }\n  }\n}"));
+        var withLibrary = Host.SampleWithLibrary();
         var panel = (ManagerPanel)Panels.GetPanel(ManagerPanel.PanelId, doc);
         var grid = Find<GridView>(panel);
         Assert.Empty(grid.DataStore);
@@ -217,13 +216,12 @@ public class ScreenTests
         {
             Find<ComboBox>(root).Text = "Parts";
             Find<ColorPicker>(root).Value = Eto.Drawing.Color.FromArgb(10, 20, 30);
-            purgeOnSave.Checked = false;
-            Find<CheckBox>(root, c => c.Text == "Load Grasshopper when Rhino starts").Checked = true;
+            foreach (var box in root.Children.OfType<CheckBox>()) box.Checked = !box.Checked;
             page.OnApply();
             var engine = ParamBlocksPlugin.Instance.EngineFor(doc);
-            Assert.Equal(("Parts", System.Drawing.Color.FromArgb(255, 10, 20, 30)), (engine.HomeLayer, engine.EditColor));
-            Assert.False(PBSettings.PurgeOnSave);
-            Assert.True(PBSettings.LoadGrasshopperAtStartup);
+            Assert.Equal(("Parts", System.Drawing.Color.FromArgb(255, 10, 20, 30), false), (engine.HomeLayer, engine.EditColor, engine.PurgeOnRecompute));
+            Assert.Equal((true, false, false, true, false),
+                (PBSettings.ShowOriginalWhileEditing, PBSettings.ShowPreview, PBSettings.DoubleClickEdit, PBSettings.LoadGrasshopperAtStartup, PBSettings.PurgeOnSave));
             Import();
             Assert.Equal("Parts", doc.Layers[Host.Insert().InstanceDefinition.GetObjects()[0].Attributes.LayerIndex].Name);
 
@@ -234,8 +232,8 @@ public class ScreenTests
         {
             PBSettings.HomeLayer = "Default";
             PBSettings.PreviewColor = PBSettings.DefaultPreviewColor;
-            PBSettings.PurgeOnSave = true;
-            PBSettings.LoadGrasshopperAtStartup = false;
+            (PBSettings.ShowOriginalWhileEditing, PBSettings.ShowPreview, PBSettings.DoubleClickEdit) = (false, true, true);
+            (PBSettings.LoadGrasshopperAtStartup, PBSettings.PurgeOnRecompute, PBSettings.PurgeOnSave) = (false, true, true);
         }
     }
 
@@ -254,12 +252,14 @@ public class ScreenTests
             Assert.Equal(new[] { "Sample" }, Find<DropDown>(d).Items.Select(i => i.Text));
             Find<NumericStepper>(d, n => n.MaxValue == 5).Value = 2;
             Find<CheckBox>(d, c => c.Text == "Prompt").Checked = false;
-            d.Children.OfType<NumericStepper>().Where(n => n.Width == 110).ElementAt(0).Value = 5;
+            var placement = d.Children.OfType<NumericStepper>().Where(n => n.Width == 110).ToList();
+            (placement[0].Value, placement[1].Value, placement[2].Value) = (5, 2, 90);
             Click(d, "OK");
         }))) Host.Run("_PBInsert");
         var placed = Host.Blocks.Single();
         Assert.Equal(2.0, placed.Record.Params["Size"]);
-        Assert.Equal(new Point3d(205, 100, 0), Host.Box(placed.Block).Max);
+        var box = Host.Box(placed.Block);
+        Assert.Equal((-195.0, 5.0, 400.0), (Math.Round(box.Min.X, 6), Math.Round(box.Max.X, 6), Math.Round(box.Max.Y, 6)));
 
         var picked = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(0, 30, 0) });
         doc.Objects.Add(picked, null);
