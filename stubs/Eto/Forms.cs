@@ -241,13 +241,7 @@ public class NumericStepper : Control
     public event EventHandler<EventArgs> ValueChanged;
 }
 
-public interface IListItem
-{
-    string Text { get; }
-    string Key { get; }
-}
-
-public class ListItem : IListItem
+public class ListItem
 {
     public string Text { get; set; }
     public string Key { get => _key ?? Text; set => _key = value; }

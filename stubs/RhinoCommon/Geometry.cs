@@ -62,8 +62,6 @@ public struct Transform
 
     double[] M => _m ?? Identity._m;
 
-    public double this[int row, int column] => M[row * 4 + column];
-
     public static Transform Identity => new(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
 
     public static Transform Translation(Vector3d motion)

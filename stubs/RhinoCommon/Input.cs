@@ -198,7 +198,6 @@ namespace Rhino.Input.Custom
         public void SetCustomGeometryFilter(GetObjectGeometryFilter filter) => _filter = filter;
         public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) { }
 
-        public int ObjectCount => _objects.Count;
         public ObjRef Object(int index) => _objects[index];
         public ObjRef[] Objects() => _objects.ToArray();
 
