@@ -444,11 +444,6 @@ namespace Grasshopper.Kernel
             void Run(GH_ActiveObject o)
             {
                 if (o == null || done.Contains(o) || !busy.Add(o)) return;
-                if (o is IGH_Component c)
-                    foreach (var input in c.Params.Input)
-                        foreach (var s in input.Sources) Collect(s);
-                else if (o is IGH_Param p)
-                    foreach (var s in p.Sources) Collect(s);
                 if (o is IGH_Component component)
                     foreach (GH_ActiveObject input in component.Params.Input) input.Solve(Collect);
                 o.Solve(Collect);
