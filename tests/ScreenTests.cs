@@ -344,4 +344,28 @@ public class ScreenTests
         size.RaiseLostFocus();
         Assert.Equal(1.0, Size());
     }
+
+    [Fact]
+    public void PanelModelSharesRowsAcrossDefinitionsAndReadsTheEditedState()
+    {
+        var doc = Host.NewDoc();
+        Import();
+        Import(Host.SampleFile(d =>
+        {
+            var meta = d.Objects.OfType<Grasshopper.Kernel.Special.GH_Panel>().First(p => p.NickName == "META");
+            meta.UserText = meta.UserText.Replace("Sample", "Other").Replace("3d5b1c2a", "4d5b1c2a");
+            d.Objects.OfType<Grasshopper.Kernel.Special.GH_Group>().First(g => g.NickName == "PB:IN").ObjectIDs.RemoveAt(2);
+        }, "Other.gh"));
+        var a = Host.Insert();
+        Host.Run("_-PBInsert Other 0,0,0");
+        var b = Host.Blocks.Last().Block;
+        var model = PanelModel.Build(Host.Engine, new RhinoObject[] { a, b });
+        Assert.Equal("2 blocks, 2 definitions", model.Title);
+        Assert.Equal(new[] { "Size", "Style", "Label", "Path" }, model.Rows.Select(r => r.Name));
+        Assert.Equal("1 curve", model.Rows.Last().Display);
+        Assert.Null(PanelModel.StateDescription(model.State));
+
+        doc.InstanceDefinitions.ModifyGeometry(a.InstanceDefinition.Index, new[] { new Point(Point3d.Origin) }, null);
+        Assert.Equal("edited-variant", PanelModel.Build(Host.Engine, new RhinoObject[] { a, b }).State);
+    }
 }
