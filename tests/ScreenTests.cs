@@ -96,6 +96,7 @@ public class ScreenTests
         Menu(grid, "Purge unused variants");
         Assert.Empty(Host.Engine.Variants());
         Host.Run("");
+        Assert.Equal(new[] { "0", "0" }, new[] { grid.CellText(0, 3), grid.CellText(0, 4) });
         using (Play(e => e.Result = DialogResult.Yes)) Menu(grid, "Delete");
         Assert.Empty(Host.Engine.Registry.Definitions);
     }

@@ -403,6 +403,7 @@ namespace Rhino.DocObjects.Tables
         internal InstanceDefinitionTable(RhinoDoc doc) { _doc = doc; }
 
         public int Count => _definitions.Count;
+        public int ActiveCount => _definitions.Count(d => !d.IsDeleted);
         public InstanceDefinition this[int index] => _definitions[index];
         public IEnumerator<InstanceDefinition> GetEnumerator() => _definitions.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -203,11 +203,11 @@ namespace ParamBlocks.UI
 
       var registry = ParamBlocksPlugin.Instance.RegistryFor(doc);
       if (!force && registry.Revision == _lastRevision
-        && doc.Objects.Count == _lastObjects && doc.InstanceDefinitions.Count == _lastDefinitions)
+        && doc.Objects.Count == _lastObjects && doc.InstanceDefinitions.ActiveCount == _lastDefinitions)
         return;
       _lastRevision = registry.Revision;
       _lastObjects = doc.Objects.Count;
-      _lastDefinitions = doc.InstanceDefinitions.Count;
+      _lastDefinitions = doc.InstanceDefinitions.ActiveCount;
 
       var engine = ParamBlocksPlugin.Instance.EngineFor(doc);
       var blocks = engine.Instances().Select(i => i.Item2).ToList();
