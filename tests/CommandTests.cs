@@ -249,6 +249,14 @@ public class CommandTests
         Assert.Equal(new Point3d(0, 80, 0), Host.Blocks.Single().Record.Guides["Path"].Single().Points[1]);
         Assert.False(Block(block.Id).IsHidden || doc.Layers[0].IsLocked);
         Assert.Equal(1, doc.Objects.Count);
+
+        Host.Select(block.Id);
+        Host.Run("_-PBEdit Path");
+        var pasted = doc.Objects.Add(new LineCurve(Point3d.Origin, new Point3d(0, 5, 0)), new ObjectAttributes { LayerIndex = other.Index });
+        Host.Run("");
+        Assert.Equal(EditMode.Current!.EditLayerIndex, doc.Objects.FindId(pasted).Attributes.LayerIndex);
+        Host.Run("_PBEditCancel");
+        Assert.Equal(other.Index, doc.Objects.FindId(pasted)?.Attributes.LayerIndex);
     }
 
     [Fact]

@@ -156,6 +156,7 @@ public class ScreenTests
         var b = Host.Insert();
         Host.Select(b.Id);
         Host.Run("_-PBSet Size 2");
+        Host.Run("_-PBSet Label Other");
         doc.Objects.Add(new LineCurve(Point3d.Origin, new Point3d(1, 0, 0)), null);
         Host.Run("_SelLast");
         Page(doc, out var shown);
@@ -164,6 +165,11 @@ public class ScreenTests
         Host.Select(a.Id, b.Id);
         var root = (Panel)Page(doc, out shown).PageControl;
         Assert.True(shown);
+        var text = Find<TextBox>(root);
+        text.RaiseLostFocus();
+        Assert.Equal(new object[] { "Sample path", "Other" }, Host.Blocks.Select(x => x.Record.Params["Label"]));
+        text.Text = "Sample path";
+        text.RaiseKeyDown(Keys.Enter);
         Assert.Contains("Sample v1", Texts(root));
         Assert.Contains("(varies)", Texts(root));
         Assert.Contains("Sample path", Texts(root));

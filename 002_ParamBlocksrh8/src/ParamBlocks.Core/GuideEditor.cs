@@ -20,6 +20,8 @@ public sealed class GuideEditor {
     Guid _previousLayer;
     readonly Dictionary<string, GeometryBase[]> _guides = new(StringComparer.Ordinal);
     readonly List<Guid> _lockedLayers = new();
+    /// <summary>Objects moved onto the edit layer, with the layer they came from.</summary>
+    readonly Dictionary<Guid, int> _adopted = new();
 
     GuideEditor(PBEngine engine) { _engine = engine; }
 
@@ -100,8 +102,13 @@ public sealed class GuideEditor {
 
     void DeleteTempObjects() {
         using var _ = new UndoSuspension(Doc);
-        foreach (var obj in EditLayerObjects().Concat(Tagged(Doc, SessionId)).Distinct().ToList())
-            Doc.Objects.Delete(obj.Id, quiet: true);
+        foreach (var obj in EditLayerObjects().Concat(Tagged(Doc, SessionId)).Distinct().ToList()) {
+            // An adopted object is the user's: it goes back to its own layer.
+            if (!_adopted.TryGetValue(obj.Id, out var layer)) { Doc.Objects.Delete(obj.Id, quiet: true); continue; }
+            var attributes = obj.Attributes.Duplicate();
+            attributes.LayerIndex = layer;
+            Doc.Objects.ModifyAttributes(obj.Id, attributes, quiet: true);
+        }
     }
 
     /// <summary>Live objects on the edit layer.</summary>
@@ -115,6 +122,7 @@ public sealed class GuideEditor {
         if (!GeometryKinds.Accepts(Active!.GeometryType, obj.Geometry)) return false;
         var attributes = obj.Attributes.Duplicate();
         attributes.LayerIndex = EditLayerIndex;
+        _adopted[objectId] = obj.Attributes.LayerIndex;
         using var _ = new UndoSuspension(Doc);
         if (!Doc.Objects.ModifyAttributes(objectId, attributes, quiet: true)) return false;
         if (Doc.Objects.FindId(objectId) is { } found) found.GripsOn = true;
@@ -167,6 +175,7 @@ public sealed class GuideEditor {
             if (preview.Ok) failed.Errors.Add("the edited geometry produces nothing");
             return failed;
         }
+        _adopted.Clear();
         EndSession();
         return _engine.Update(InstanceId, values: null, guides, rebuild: false);
     }

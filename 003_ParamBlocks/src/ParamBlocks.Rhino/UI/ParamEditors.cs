@@ -31,7 +31,7 @@ internal static class ParamEditors
         case InputKind.Text:
         {
             var tb = new TextBox { Text = row.Varies ? "" : row.Value as string ?? "", PlaceholderText = row.Varies ? "(varies)" : null };
-            tb.LostFocus += (_, __) => changed(tb.Text);
+            tb.LostFocus += (_, __) => { if (!row.Varies || tb.Text != "") changed(tb.Text); };
             tb.KeyDown += (_, e) => { if (e.Key == Keys.Enter) changed(tb.Text); };
             return tb;
         }
