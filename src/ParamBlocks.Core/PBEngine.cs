@@ -11,11 +11,11 @@ using Rhino.Runtime;
 namespace ParamBlocks.Core
 {
     /// <summary>
-    /// The block transaction layer (spec §5.3) and the blessed block API (spec §5.5): the
+    /// The block transaction layer and the blessed block API: the
     /// one component every behavior (dialog, table, extraction, migration, themes) uses,
     /// so each happens exactly once and the behavior spec applies everywhere.
     ///
-    /// Modifies only objects that carry the adoption record (spec §5.4); reads the record
+    /// Modifies only objects that carry the adoption record; reads the record
     /// straight off live objects, so undo and copies need no bookkeeping.
     /// </summary>
     public sealed class PBEngine
@@ -35,7 +35,7 @@ namespace ParamBlocks.Core
         /// <summary>
         /// Called with the id of every instance a successful block operation writes to —
         /// the transactional cache hooks it, so instance adoption records stay coherent
-        /// without each command maintaining its own list (spec §19.5).
+        /// without each command maintaining its own list.
         /// </summary>
         public Action<Guid> InstanceWritten { get; set; }
 
@@ -54,8 +54,8 @@ namespace ParamBlocks.Core
         // ---------------------------------------------------------------- definitions
 
         /// <summary>
-        /// Import: read the meta, test-solve once with defaults, then hash and store (NFR-6 —
-        /// a broken file never enters the registry). Returns null with errors filled.
+        /// Import: read the meta, test-solve once with defaults, then hash and store (a broken
+        /// file never enters the registry). Returns null with errors filled.
         /// </summary>
         public DefinitionRecord ImportDefinition(byte[] ghBytes, string sourcePath, List<string> errors, List<string> warnings = null)
         {
@@ -100,7 +100,7 @@ namespace ParamBlocks.Core
             return _solver.Inspect(ghBytes, Hashing.DefinitionHash(ghBytes), errors, warnings);
         }
 
-        /// <summary>Write a chosen identity and identity-neutral units into PB:META (spec §16.5.1).</summary>
+        /// <summary>Write a chosen identity and identity-neutral units into PB:META.</summary>
         public byte[] CompleteMeta(byte[] ghBytes, string name, string units, List<string> added)
         {
             return _solver.CompleteMeta(ghBytes, name, units, added);
@@ -120,15 +120,15 @@ namespace ParamBlocks.Core
 
         /// <summary>
         /// Find the definition a record names — by id+hash in the registry,
-        /// else recovered from its variant instance definition (spec §16.4). The hash is
+        /// else recovered from its variant instance definition. The hash is
         /// the key because pb.hash — not pb.id — is what corresponds to the variant
-        /// (an id change with unedited units is a redefinition, spec §16.5.1/2).
+        /// (an id change with unedited units is a redefinition).
         /// </summary>
         public DefinitionRecord ResolveDefinition(InstanceRecord record)
         {
             var curated = Registry.Find(record.DefinitionId, record.DefinitionHash);
             if (curated != null) return curated;
-            // Negative cache (review round 6): without it every repaint/click/query
+            // Negative cache: without it every repaint/click/query
             // rescans all variants for each iteration of an invalid instance. Re-attempt
             // only when the instance definition table changes.
             var confinedKey = record.DefinitionId + ":" + record.DefinitionHash;
@@ -145,7 +145,7 @@ namespace ParamBlocks.Core
         }
 
         /// <summary>
-        /// Guardrail migration (spec §22.7): re-key the block's family state — values
+        /// Guardrail migration: re-key the block's family state — values
         /// by parameter nickname, guides — onto <paramref name="target"/>'s interface.
         /// Identity is the nickname. Dropped values are named in the result; changed
         /// kinds keep the new default. Never blind remap.
@@ -198,7 +198,7 @@ namespace ParamBlocks.Core
         }
 
         /// <summary>
-        /// Detach (spec §18.2): promote the block to an ordinary instance definition at a
+        /// Detach: promote the block to an ordinary instance definition at a
         /// free name — this block keeps modeling, the others keep the family — and remove
         /// the record (geometry stays).
         /// </summary>
@@ -246,7 +246,7 @@ namespace ParamBlocks.Core
         /// Instances sharing the given instance's definition — and, with
         /// <paramref name="sameConfiguration"/>, its variant hash. Same-configuration
         /// instances are guaranteed equal in GEOMETRY, not in state: per-object state is
-        /// evaluated (spec §5.3 steps 11/13), so SELECTSIMILAR filters the results.
+        /// evaluated, so SELECTSIMILAR filters the results.
         /// </summary>
         public List<Guid> FindSimilar(Guid instanceId, bool sameConfiguration, string state = null)
         {
@@ -261,7 +261,7 @@ namespace ParamBlocks.Core
         }
 
         /// <summary>
-        /// Effective per-instance state (spec §12.4/§13.2, review round 5): BLOCKAUDIT
+        /// Effective per-instance state: BLOCKAUDIT
         /// and SELECTSTATE must agree with each other and with the manager — and the
         /// variant truth lives outside the instance record. Edited variants audit as
         /// edited-variant; everything else uses the recorded state.
@@ -274,7 +274,7 @@ namespace ParamBlocks.Core
         }
 
         /// <summary>
-        /// The source travels with its variants (spec §16.4): after a file split or a
+        /// The source travels with its variants: after a file split or a
         /// foreign .3dm, rebuild registry entries from the validated payloads every
         /// variant carries. Content-hash verified; nothing is auto-substituted on a name
         /// match. Returns the number of definitions recovered.
@@ -342,7 +342,7 @@ namespace ParamBlocks.Core
             {
                 if (input.Kind == InputKind.Geometry)
                 {
-                    // Guide data is instance state, never a Grasshopper default (spec §7.5).
+                    // Guide data is instance state, never a Grasshopper default.
                     GeometryBase[] guide = null;
                     if (guides != null && guides.TryGetValue(input.NickName, out var g) && g != null) guide = g;
                     if (guide == null) guide = (GeometryBase[])input.Default ?? Array.Empty<GeometryBase>();
@@ -454,7 +454,7 @@ namespace ParamBlocks.Core
             => Hashing.VariantHash(rec.DefinitionId, rec.DefinitionHash, rec.Params, rec.Guides, Doc.ModelUnitSystem,
                 LayerContext(rec));
 
-        /// <summary>Variant cardinality (spec §14.3): top-level named-layer names in the
+        /// <summary>Variant cardinality: top-level named-layer names in the
         /// variant name, home layer otherwise — variants with different layer behavior
         /// must never collide automatically, but a private variant's home layer doesn't
         /// fragment a shared one.</summary>
@@ -465,7 +465,7 @@ namespace ParamBlocks.Core
                 ? "layers=named" : "layers=home:" + HomeLayer;
         }
 
-        // --------------------------------------------------- THE transaction (spec §5.3)
+        // --------------------------------------------------- THE transaction
 
         /// <summary>
         /// Hash, look up, and build (solve + swap in) the variant instance definition
@@ -482,7 +482,7 @@ namespace ParamBlocks.Core
                 var v = ReadVariant(existing, out var why);
                 if (v != null && v.VariantHash == result.VariantHash)
                 {
-                    // An edited variant is precious (spec §13.3) and advertised as
+                    // An edited variant is precious and advertised as
                     // reusable to other blocks — surface that it is stale.
                     if (IsVariantEdited(existing, v))
                         result.Warnings.Add($"variant {name} was edited with BlockEdit; run PBRegenerate to restore it");
@@ -548,7 +548,7 @@ namespace ParamBlocks.Core
         }
 
         /// <summary>
-        /// Place one configured block (spec §14.1 PBPLACE): variant, instance, record.
+        /// Place one configured block: variant, instance, record.
         /// The caller sets the transform.
         /// </summary>
         public InstanceResult Place(DefinitionRecord definition, Transform xform,
@@ -576,7 +576,7 @@ namespace ParamBlocks.Core
         }
 
         /// <summary>
-        /// Change an instance's state (spec §5.3, 13–16) and commit it. Transform and
+        /// Change an instance's state and commit it. Transform and
         /// attributes survive — only the definition reference and the record change.
         /// </summary>
         public InstanceResult Update(Guid instanceId, IReadOnlyDictionary<string, object> values = null,
@@ -589,7 +589,7 @@ namespace ParamBlocks.Core
             if (definition == null)
             {
                 result.Errors.Add($"its Parametric Block Definition ({rec.DefinitionId}) is not in this document");
-                // The stale state is communicated proactively (spec §12.6/§13.2).
+                // The stale state is communicated proactively.
                 if (rec.State != "missing-definition")
                 {
                     rec.State = "missing-definition";
@@ -605,7 +605,7 @@ namespace ParamBlocks.Core
 
             if (!variant.Ok)
             {
-                // Last good outputs stay; state and diagnostics update proactively (spec §12.6).
+                // Last good outputs stay; state and diagnostics update proactively.
                 result.Errors.AddRange(variant.Errors);
                 next.State = "stale";
                 next.Errors = new List<string>(variant.Errors);
@@ -655,7 +655,7 @@ namespace ParamBlocks.Core
         }
 
         /// <summary>
-        /// Spec §13.2: after a swap, a variant definition that no instance references is
+        /// After a swap, a variant definition that no instance references is
         /// an orphan — rebuilds reap it here the moment the swap lands, so transient
         /// variants never accumulate. Only variant definitions are considered, and
         /// never one others still reference.
@@ -669,7 +669,7 @@ namespace ParamBlocks.Core
         }
 
         /// <summary>
-        /// Spec §13.2: PBPURGE — remove variant definitions with zero remaining instance
+        /// PBPURGE: remove variant definitions with zero remaining instance
         /// references, in a single pass. Returns the number removed.
         /// </summary>
         public int PurgeUnused()
@@ -687,7 +687,7 @@ namespace ParamBlocks.Core
 
         /// <summary>
         /// Extract the current guides of one parameter (null = all of them) as ordinary
-        /// objects (spec §7.6): guides are stored in definition coordinates and units, so
+        /// objects: guides are stored in definition coordinates and units, so
         /// they are scaled to document units and carried by the instance transform.
         /// </summary>
         public List<Guid> ExtractGeometry(Guid instanceId, string parameter, ObjectAttributes attributes, out string error)
@@ -718,7 +718,7 @@ namespace ParamBlocks.Core
         }
 
         /// <summary>
-        /// Spec §14.1 REGENERATE: re-derive one instance under the CURRENT definition
+        /// REGENERATE: re-derive one instance under the CURRENT definition
         /// and document units — swap or rebuild the variant — without changing anything else. RECOMPUTE is the same operation at block scope.
         /// </summary>
         public InstanceResult Regenerate(Guid instanceId, bool rebuild = true)
@@ -734,7 +734,7 @@ namespace ParamBlocks.Core
         }
 
         /// <summary>
-        /// Write the record plus the planning metadata mirror (spec §12.1): UserText
+        /// Write the record plus the planning metadata mirror: UserText
         /// keys for the definition, its version, each parameter and a non-ok state —
         /// so plans can read/filter instances without decompressing gh.bin.
         /// </summary>
@@ -770,7 +770,7 @@ namespace ParamBlocks.Core
         }
 
         /// <summary>
-        /// BLOCKAUDIT (spec §12.4/§13.2): true if the variant instance definition no
+        /// BLOCKAUDIT: true if the variant instance definition no
         /// longer matches the checksum recorded when its outputs were built — someone
         /// ran BlockEdit on it. Records without a current checksum are never flagged.
         /// </summary>
@@ -805,7 +805,7 @@ namespace ParamBlocks.Core
         {
             var collected = new List<(string, GeometryBase)>();
             // Definition geometry arrives in its declared units and is scaled to document
-            // units before it enters the shared variant (spec §16.6, FR-26); the record
+            // units before it enters the shared variant; the record
             // keeps the definition's own numbers either way.
             var scale = DefinitionUnits.ToDocument(definition.Units, Doc);
             var toDocument = Transform.Scale(Point3d.Origin, scale);
