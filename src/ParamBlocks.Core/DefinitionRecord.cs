@@ -164,24 +164,22 @@ public sealed class DefinitionRegistry
             return;
         }
 
+        var count = d.GetInteger("count", 0);
+        for (var i = 0; i < count; i++)
         {
-            var count = d.GetInteger("count", 0);
-            for (var i = 0; i < count; i++)
+            if (!d.TryGetDictionary(i.ToString(CultureInfo.InvariantCulture), out var sub))
             {
-                if (!d.TryGetDictionary(i.ToString(CultureInfo.InvariantCulture), out var sub))
-                {
-                    continue;
-                }
-
-                var record = DefinitionRecord.FromDictionary(sub, out var err);
-                if (record is null)
-                {
-                    errors.Add("registry entry " + i + ": " + err);
-                    continue;
-                }
-
-                Add(record);
+                continue;
             }
+
+            var record = DefinitionRecord.FromDictionary(sub, out var err);
+            if (record is null)
+            {
+                errors.Add("registry entry " + i + ": " + err);
+                continue;
+            }
+
+            Add(record);
         }
     }
 }

@@ -253,7 +253,7 @@ public sealed class GuideEditor {
     static void RemoveEditLayer(RhinoDoc doc) {
         const string name = "Parametric block (editing)";
         var edit = doc.Layers.FirstOrDefault(l =>
-            !l.IsDeleted && l.ParentLayerId == System.Guid.Empty && l.Name == name);
+            !l.IsDeleted && l.ParentLayerId == Guid.Empty && l.Name == name);
         if (edit is null || (doc.Objects.FindByLayer(edit)?.Length ?? 0) > 0) return;
         if (doc.Layers.CurrentLayerIndex == edit.Index) {
             var other = doc.Layers.FirstOrDefault(l => !l.IsDeleted && l.Index != edit.Index);

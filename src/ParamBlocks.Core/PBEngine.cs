@@ -266,7 +266,7 @@ namespace ParamBlocks.Core
         /// variant truth lives outside the instance record. Edited variants audit as
         /// edited-variant; everything else uses the recorded state.
         /// </summary>
-        public static bool InState(Rhino.DocObjects.InstanceObject obj, InstanceRecord rec, string state)
+        public static bool InState(InstanceObject obj, InstanceRecord rec, string state)
         {
             if (state == "edited-variant")
                 return ReadVariant(obj.InstanceDefinition, out _) is { } v && IsVariantEdited(obj.InstanceDefinition, v);

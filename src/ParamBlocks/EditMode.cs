@@ -204,7 +204,7 @@ static class EditMode
 		}
 		try {
 			var report = s_editor.Preview (out var items);
-			s_conduit.SetPreview (items.Select (g => g.Item2), s_editor.InstanceXform);
+			s_conduit.SetPreview (items.Select (g => g.Geometry), s_editor.InstanceXform);
 
 			var warnings = new List<string>();
 			if (!report.Ok) {

@@ -64,7 +64,7 @@ namespace ParamBlocks
         /// </summary>
         public void WarmUp()
         {
-            try { System.GC.KeepAlive(Inner); }
+            try { GC.KeepAlive(Inner); }
             catch (Exception e) { RhinoApp.WriteLine("Parametric Blocks: " + e.Message); }
         }
 

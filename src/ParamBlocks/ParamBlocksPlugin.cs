@@ -56,9 +56,9 @@ namespace ParamBlocks
                 if (!_solver.IsLoaded && !Command.InCommand())
                     _solver.WarmUp();
             };
-            Rhino.UI.Panels.RegisterPanel(this, typeof(ManagerPanel), "Parametric Blocks",
+            Panels.RegisterPanel(this, typeof(ManagerPanel), "Parametric Blocks",
                 typeof(ParamBlocksPlugin).Assembly,
-                ParamBlocks.UI.RhinoIcons.ParametricBlockResource,
+                RhinoIcons.ParametricBlockResource,
                 PanelType.PerDoc);
             EditMode.Attach();
             NativeLayer.Initialize();

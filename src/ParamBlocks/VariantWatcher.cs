@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -16,10 +17,6 @@ namespace ParamBlocks
     /// </summary>
     internal sealed class VariantWatcher
     {
-        public VariantWatcher()
-        {
-        }
-
         public void Attach()
         {
             RhinoDoc.InstanceDefinitionTableEvent += OnTableEvent;
@@ -45,7 +42,6 @@ namespace ParamBlocks
             // a definition can be reported modified after it was deleted; settle against the live document
             List<(uint, int)> changed = new List<(uint, int)>(_queue);
             _queue.Clear();
-            string baseline = null;
             foreach ((uint doc, int index) in changed)
             {
                 RhinoDoc owner = RhinoDoc.FromRuntimeSerialNumber(doc);
@@ -57,17 +53,17 @@ namespace ParamBlocks
 
                 // what the block carries must differ from what its geometry now is, otherwise the
                 // change is the plug-in's own regeneration landing on the definition it just wrote
-                VariantRecord v = PBEngine.ReadVariant(idef, out baseline);
+                VariantRecord v = PBEngine.ReadVariant(idef, out _);
                 if (v == null || !PBEngine.IsVariantEdited(idef, v))
                     continue;
 
-                string now = Hashing.GeometryChecksum(System.Linq.Enumerable.Select(idef.GetObjects(), o => o.Geometry));
+                string now = Hashing.GeometryChecksum(idef.GetObjects().Select(o => o.Geometry));
 
                 // the same edit arrives as several events; report each distinct edited state once per session
                 if (!_reported.Add((doc, idef.Name, now)))
                     continue;
 
-                int stale = System.Linq.Enumerable.Count(idef.GetReferences(0), o => PBEngine.IsPBInstance(o));
+                int stale = idef.GetReferences(0).Count(o => PBEngine.IsPBInstance(o));
                 RhinoApp.WriteLine(
                     "Parametric Blocks: variant {0} was edited with BlockEdit; {1} block(s) now show edited geometry. " +
                     "Run PBRegenerate on them to restore the computed geometry.", idef.Name, stale);

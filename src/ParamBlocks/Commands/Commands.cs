@@ -71,7 +71,7 @@ namespace ParamBlocks.Commands
             all = false;
             var go = new GetObject();
             go.SetCommandPrompt(prompt);
-            go.GeometryFilter = Rhino.DocObjects.ObjectType.InstanceReference;
+            go.GeometryFilter = ObjectType.InstanceReference;
             go.SetCustomGeometryFilter((obj, g, ci) => PBEngine.IsPBInstance(obj) && !obj.IsReference);
             int all_index = allowAll ? go.AddOption("All") : -1;
             go.EnablePreSelect(true, true);
@@ -156,10 +156,10 @@ namespace ParamBlocks.Commands
         }
     }
 
-    public class PBImportCommand : Rhino.Commands.Command
+    public class PBImportCommand : Command
     {
         public override string EnglishName => "PBImport";
-        protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             var path = CommandHelpers.GetGhPath(mode, "Import Parametric Block Definition", false);
             if (path == null) return Result.Cancel;
@@ -168,10 +168,10 @@ namespace ParamBlocks.Commands
         }
     }
 
-    public class PBExportCommand : Rhino.Commands.Command
+    public class PBExportCommand : Command
     {
         public override string EnglishName => "PBExport";
-        protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             var engine = ParamBlocksPlugin.Instance.EngineFor(doc);
             engine.RecoverDefinitionsFromVariants(new List<string>());
@@ -185,10 +185,10 @@ namespace ParamBlocks.Commands
         }
     }
 
-    public class PBUpdateCommand : Rhino.Commands.Command
+    public class PBUpdateCommand : Command
     {
         public override string EnglishName => "PBUpdate";
-        protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             var path = CommandHelpers.GetGhPath(mode, "New version of a Parametric Block Definition", false);
             if (path == null) return Result.Cancel;
@@ -233,10 +233,10 @@ namespace ParamBlocks.Commands
         }
     }
 
-    public class PBInfoCommand : Rhino.Commands.Command
+    public class PBInfoCommand : Command
     {
         public override string EnglishName => "PBInfo";
-        protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             var text = Diagnostics.Text(doc);
             foreach (var line in Diagnostics.Lines(doc)) RhinoApp.WriteLine(line);
@@ -246,15 +246,15 @@ namespace ParamBlocks.Commands
         }
     }
 
-    public class PBEditCommand : Rhino.Commands.Command
+    public class PBEditCommand : Command
     {
         public override string EnglishName => "PBEdit";
 
-        protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             var go = new GetObject();
             go.SetCommandPrompt("Select a parametric block to edit");
-            go.GeometryFilter = Rhino.DocObjects.ObjectType.InstanceReference;
+            go.GeometryFilter = ObjectType.InstanceReference;
             go.SetCustomGeometryFilter((obj, g, ci) => PBEngine.IsPBInstance(obj) && !obj.IsReference);
             go.EnablePreSelect(true, true);
             if (go.Get() != GetResult.Object) return Result.Cancel;
@@ -302,10 +302,10 @@ namespace ParamBlocks.Commands
         }
     }
 
-    public class PBEditDoneCommand : Rhino.Commands.Command
+    public class PBEditDoneCommand : Command
     {
         public override string EnglishName => "PBEditDone";
-        protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             if (EditMode.Current == null) return CommandHelpers.Fail("No parametric block is being edited.");
             var name = EditMode.Current.Definition.Name;
@@ -317,10 +317,10 @@ namespace ParamBlocks.Commands
         }
     }
 
-    public class PBEditCancelCommand : Rhino.Commands.Command
+    public class PBEditCancelCommand : Command
     {
         public override string EnglishName => "PBEditCancel";
-        protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             if (EditMode.Current == null) return CommandHelpers.Fail("No parametric block is being edited.");
             EditMode.Cancel();

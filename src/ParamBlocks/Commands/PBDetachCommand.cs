@@ -48,7 +48,7 @@ internal static class BulkRun
     /// <summary>Runs operation per instance; with more than one instance it shows a StatusBar
     /// progress meter and stops when Esc is pressed.</summary>
     public static Outcome Run(string title, System.Collections.Generic.IReadOnlyList<Guid> ids,
-        Func<Guid, ParamBlocks.Core.InstanceResult> operation, Action<ParamBlocks.Core.InstanceResult> report = null)
+        Func<Guid, InstanceResult> operation, Action<InstanceResult> report = null)
     {
         var o = new Outcome();
         bool bulk = ids.Count > 1;
@@ -56,7 +56,7 @@ internal static class BulkRun
         EventHandler escHandler = (s, e) => cancel = true;
         if (bulk)
         {
-            Rhino.RhinoApp.EscapeKeyPressed += escHandler;
+            RhinoApp.EscapeKeyPressed += escHandler;
             Rhino.UI.StatusBar.ShowProgressMeter(0, ids.Count, title, true, true);
         }
         int done = 0;
@@ -66,7 +66,7 @@ internal static class BulkRun
             {
                 if (bulk)
                 {
-                    Rhino.RhinoApp.Wait();
+                    RhinoApp.Wait();
                     if (cancel) { o.Cancelled = true; break; }
                 }
                 var r = operation(id);
@@ -81,7 +81,7 @@ internal static class BulkRun
             if (bulk)
             {
                 Rhino.UI.StatusBar.HideProgressMeter();
-                Rhino.RhinoApp.EscapeKeyPressed -= escHandler;
+                RhinoApp.EscapeKeyPressed -= escHandler;
             }
         }
         o.NotProcessed = ids.Count - done;

@@ -36,19 +36,18 @@ namespace ParamBlocks.Commands
                 get.SetCommandPrompt("Geometry parameter to extract (" + string.Join(", ", defs) + ")");
                 if (get.GetLiteralString() != GetResult.String) return Result.Cancel;
                 var which = get.StringResult().Trim().Trim('"');
-                if (!string.Equals(which, "All", System.StringComparison.OrdinalIgnoreCase) && which.Length > 0)
+                if (!string.Equals(which, "All", StringComparison.OrdinalIgnoreCase) && which.Length > 0)
                 {
-                    param = defs.FirstOrDefault(n => string.Equals(n, which, System.StringComparison.OrdinalIgnoreCase));
+                    param = defs.FirstOrDefault(n => string.Equals(n, which, StringComparison.OrdinalIgnoreCase));
                     if (param == null) return CommandHelpers.Fail("No geometry parameter '" + which + "'.");
                 }
                 else param = null;    // All
             }
 
             var pieces = new List<Guid>();
-            string reason = null;
             foreach (var inst in instances)
             {
-                var ids = engine.ExtractGeometry(inst.Id, param, null, out reason);
+                var ids = engine.ExtractGeometry(inst.Id, param, null, out var reason);
                 if (ids == null) RhinoApp.WriteLine("PBExtract: " + reason);
                 else pieces.AddRange(ids);
             }

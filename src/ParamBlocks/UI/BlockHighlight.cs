@@ -43,7 +43,7 @@ namespace ParamBlocks.UI
                     if (!g.Transform(b.InstanceXform))
                         continue;
                     // extrusions are drawn as breps
-                    _geometry.Add(g is Extrusion ? ((Extrusion)g).ToBrep() : g);
+                    _geometry.Add(g is Extrusion e ? e.ToBrep() : g);
                     _box.Union(g.GetBoundingBox(true));
                 }
             }

@@ -100,7 +100,7 @@ namespace ParamBlocks.UI
       };
 
       detailsScroll = new Scrollable { Content = _details, Border = BorderType.None, ExpandContentWidth = true };
-      detailsScroll.SizeChanged += (s, e) => _details.Width = System.Math.Max(120, detailsScroll.Width - 20);
+      detailsScroll.SizeChanged += (s, e) => _details.Width = Math.Max(120, detailsScroll.Width - 20);
 
       Content = new Panel
       {
@@ -163,7 +163,7 @@ namespace ParamBlocks.UI
     void FitNameColumn()
     {
       var others = _grid.Columns.Skip(1).Sum(c => c.Width);
-      _grid.Columns[0].Width = System.Math.Max(90, _grid.Width - others - 22);
+      _grid.Columns[0].Width = Math.Max(90, _grid.Width - others - 22);
     }
 
     ContextMenu BuildMenu()
@@ -338,7 +338,7 @@ namespace ParamBlocks.UI
         _banner.Content = new Panel
         {
           Padding = new Padding(6),
-          BackgroundColor = Rhino.Runtime.HostUtils.RunningInDarkMode
+          BackgroundColor = HostUtils.RunningInDarkMode
             ? Color.FromArgb(90, 75, 30, 255) : Color.FromArgb(255, 244, 214, 255),
           Content = new StackLayout
           {

@@ -19,14 +19,13 @@ internal static class UiKit
     /// <summary>Section header (e.g. PARAMETERS): bold label with a subtle underline.</summary>
     public static Control Section(string title)
     {
-        var box = new StackLayout
+        return new StackLayout
         {
             Padding = new Padding(0, 6, 0, 2),
             Spacing = 3,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             Items = { new Label { Text = title, Font = SystemFonts.Bold() }, Separator() }
         };
-        return box;
     }
 
     /// <summary>1px line that tracks the control width (it is added before the panel
@@ -69,7 +68,7 @@ internal static class UiKit
     {
         var view = new ImageView { Image = image, Size = new Size(22, 22), ToolTip = tooltip, Cursor = Cursors.Pointer };
         var host = new Panel { Content = view, Padding = new Padding(3) };
-        host.MouseEnter += (_, __) => host.BackgroundColor = Rhino.Runtime.HostUtils.RunningInDarkMode
+        host.MouseEnter += (_, __) => host.BackgroundColor = Dark
             ? Color.FromArgb(70, 70, 70) : Color.FromArgb(225, 225, 225);
         host.MouseLeave += (_, __) => host.BackgroundColor = Colors.Transparent;
         view.MouseUp += (_, __) => onClick();
