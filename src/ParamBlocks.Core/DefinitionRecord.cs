@@ -24,7 +24,7 @@ public sealed class DefinitionRecord
     public ArchivableDictionary ToDictionary()
     {
         var d = new ArchivableDictionary();
-        d.Set("schema", 2);
+        d.Set("schema", RecordIO.Schema);
         d.Set("id", Id);
         d.Set("version", Version);
         d.Set("name", Name ?? "");
@@ -145,7 +145,7 @@ public sealed class DefinitionRegistry
     public ArchivableDictionary ToDictionary()
     {
         var d = new ArchivableDictionary();
-        d.Set("schema", 2);
+        d.Set("schema", RecordIO.Schema);
         d.Set("count", _definitions.Count);
         for (var i = 0; i < _definitions.Count; i++)
         {

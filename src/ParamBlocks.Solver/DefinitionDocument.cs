@@ -124,7 +124,7 @@ namespace ParamBlocks.Solver {
                 return found[0];
             }
 
-            GH_Group meta = Single("PB:META", "missing group PB:META");
+            GH_Group meta = Single(DefinitionGroups.Meta, DefinitionGroups.MissingMetaGroupError);
             string metaJson = "";
             if (meta != null) {
                 var panels = Members(meta).OfType<GH_Panel>().ToList();
@@ -134,7 +134,7 @@ namespace ParamBlocks.Solver {
             signature.Meta = DefinitionMeta.Parse(metaJson, ValidationErrors);
 
             var inputs = new List<InputDefinition>();
-            GH_Group inGroup = Single("PB:IN", null);
+            GH_Group inGroup = Single(DefinitionGroups.In, null);
             if (inGroup == null) ValidationWarnings.Add("no PB:IN group: the block will have no parameters");
             else foreach (IGH_DocumentObject obj in Members(inGroup)) {
                 // A nested group contributes nothing.
@@ -155,7 +155,7 @@ namespace ParamBlocks.Solver {
             signature.Inputs = inputs;
 
             var outputs = new List<OutputDefinition>();
-            GH_Group outGroup = Single("PB:OUT", "missing group PB:OUT");
+            GH_Group outGroup = Single(DefinitionGroups.Out, "missing group PB:OUT");
             if (outGroup != null) {
                 foreach (IGH_DocumentObject obj in Members(outGroup)) {
                     if (obj is GH_Group) continue;
@@ -178,7 +178,7 @@ namespace ParamBlocks.Solver {
             signature.Outputs = outputs;
             signature.HasMessages = _messages.Count > 0;
 
-            if (Single("PB:MSG", null) != null)
+            if (Single(DefinitionGroups.ObsoleteMsg, null) != null)
                 ValidationWarnings.Add("PB:MSG is no longer read: move its parameter into PB:OUT (text parameters there are the messages)");
 
             // Anything feeding an output, for classifying runtime errors.
@@ -268,7 +268,7 @@ namespace ParamBlocks.Solver {
             GH_Document doc = LoadDocument(ghBytes, out GH_Archive archive);
             try {
                 GH_Group group = doc.Objects.OfType<GH_Group>()
-                    .FirstOrDefault(g => DefinitionGroups.Matches(g.NickName, "PB:META"));
+                    .FirstOrDefault(g => DefinitionGroups.Matches(g.NickName, DefinitionGroups.Meta));
                 GH_Panel panel = group?.Objects().OfType<GH_Panel>().FirstOrDefault();
                 DefinitionMeta existing = DefinitionMeta.Parse(panel?.UserText ?? "", new List<string>());
 
@@ -293,7 +293,7 @@ namespace ParamBlocks.Solver {
                     panel.Attributes.Bounds = new RectangleF(b.Left, b.Bottom + 40, 360, 120);
                     doc.AddObject(panel, false, int.MaxValue);
                     if (group == null) {
-                        group = new GH_Group { NickName = "PB:META", Colour = Color.FromArgb(80, 200, 200, 200) };
+                        group = new GH_Group { NickName = DefinitionGroups.Meta, Colour = Color.FromArgb(80, 200, 200, 200) };
                         group.CreateAttributes();
                         doc.AddObject(group, false, 0);
                     }

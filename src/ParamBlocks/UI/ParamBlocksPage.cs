@@ -103,7 +103,7 @@ internal sealed class ParamBlocksPage : ObjectPropertiesPage
             layout.AddRow(UiKit.Section("Information"));
             // Grasshopper Remark ("WARN:" prefix): a symbol instead of the literal prefix.
             var text = string.Join("\n", _model.Messages.Select(m =>
-                m.StartsWith("WARN:") ? "⚠ " + m["WARN:".Length..].Trim() : m));
+                m.StartsWith(DefinitionGroups.WarningPrefix) ? "⚠ " + m[DefinitionGroups.WarningPrefix.Length..].Trim() : m));
             layout.AddRow(new Panel { Padding = new Eto.Drawing.Padding(14, 2, 0, 2), Content = new Label { Text = text, Wrap = WrapMode.Word } });
         }
 
