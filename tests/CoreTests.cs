@@ -49,7 +49,7 @@ public class CoreTests
         return new DefinitionRecord
         {
             Id = id ?? new Guid("6f1c2a9e-0d53-4a7e-9f57-1b2c3d4e5f60"), Version = version, Name = name, Units = "mm",
-            GhBytes = bytes, ContentHash = Hashing.DefinitionHash(bytes), ImportedUtc = DateTime.UtcNow, Definition = signature,
+            GhBytes = bytes, ContentHash = Hashing.DefinitionHash(bytes), ImportedUtc = DateTime.UtcNow, Signature = signature,
         };
     }
 

@@ -16,7 +16,7 @@ public sealed class DefinitionRecord
     public byte[]? GhBytes { get; set; }
     public DateTime ImportedUtc { get; set; }
     public string? SourcePath { get; set; }
-    public DefinitionSignature? Definition { get; set; }
+    public DefinitionSignature? Signature { get; set; }
 
     public override string ToString() =>
         $"{Name} v{Version} ({(ContentHash ?? "").Substring(0, Math.Min(10, (ContentHash ?? "").Length))})";
@@ -33,9 +33,9 @@ public sealed class DefinitionRecord
         d.Set("ghBytes", Hashing.Compress(GhBytes!));
         d.Set("importedAt", ImportedUtc.ToString("o", CultureInfo.InvariantCulture));
         d.Set("sourcePath", SourcePath ?? "");
-        if (Definition is not null)
+        if (Signature is not null)
         {
-            d.Set("definition", SignatureIO.ToDictionary(Definition));
+            d.Set("definition", SignatureIO.ToDictionary(Signature));
         }
 
         return d;
@@ -75,7 +75,7 @@ public sealed class DefinitionRecord
             GhBytes = bytes,
             ImportedUtc = imported,
             SourcePath = d.GetString("sourcePath", ""),
-            Definition = SignatureIO.FromDictionary(
+            Signature = SignatureIO.FromDictionary(
                 d.TryGetDictionary("definition", out var def) ? def : null),
         };
     }

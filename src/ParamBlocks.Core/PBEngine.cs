@@ -68,7 +68,7 @@ namespace ParamBlocks.Core
             if (signature.Meta is null) { errors.Add("missing PB:META"); return null; }
 
             var existing = Registry.Find(signature.Meta.Id, hash);
-            if (existing != null) { existing.Definition = signature; return existing; }
+            if (existing != null) { existing.Signature = signature; return existing; }
 
             var solve = _solver.Solve(ghBytes, hash, null);
             if (!solve.Ok) { errors.AddRange(solve.Errors.Select(e => "test solve: " + e)); return null; }
@@ -88,7 +88,7 @@ namespace ParamBlocks.Core
                 GhBytes = ghBytes,
                 ImportedUtc = DateTime.UtcNow,
                 SourcePath = sourcePath,
-                Definition = signature,
+                Signature = signature,
             };
             return Registry.Add(record);
         }
@@ -108,12 +108,12 @@ namespace ParamBlocks.Core
 
         public DefinitionSignature SignatureOf(DefinitionRecord definition)
         {
-            if (definition.Definition != null) return definition.Definition;
+            if (definition.Signature != null) return definition.Signature;
             var errors = new List<string>();
-            definition.Definition = _solver.Inspect(definition.GhBytes, definition.ContentHash, errors);
-            if (definition.Definition is null || errors.Count > 0)
+            definition.Signature = _solver.Inspect(definition.GhBytes, definition.ContentHash, errors);
+            if (definition.Signature is null || errors.Count > 0)
                 throw new InvalidOperationException($"embedded Parametric Block Definition {definition} is invalid: " + string.Join("; ", errors));
-            return definition.Definition;
+            return definition.Signature;
         }
 
         // ---------------------------------------------------------------- adoption records
@@ -131,16 +131,16 @@ namespace ParamBlocks.Core
             // Negative cache: without it every repaint/click/query
             // rescans all variants for each iteration of an invalid instance. Re-attempt
             // only when the instance definition table changes.
-            var confinedKey = record.DefinitionId + ":" + record.DefinitionHash;
+            var cacheKey = record.DefinitionId + ":" + record.DefinitionHash;
             var generation = Doc.InstanceDefinitions.Count;
-            if (Registry.Unrecoverable.TryGetValue(confinedKey, out var seen) && seen == generation)
+            if (Registry.Unrecoverable.TryGetValue(cacheKey, out var seen) && seen == generation)
                 return null;
             var errors = new List<string>();
             RecoverDefinitionsFromVariants(errors);
             foreach (var error in errors)
                 if (!Registry.RecoveryErrors.Contains(error)) Registry.RecoveryErrors.Add(error);
             var recovered = Registry.Find(record.DefinitionId, record.DefinitionHash);
-            if (recovered == null) Registry.Unrecoverable[confinedKey] = generation;
+            if (recovered == null) Registry.Unrecoverable[cacheKey] = generation;
             return recovered;
         }
 
@@ -299,7 +299,7 @@ namespace ParamBlocks.Core
                     {
                         Id = sig.Meta.Id, Version = sig.Meta.Version, Name = sig.Meta.Name, Units = sig.Meta.Units,
                         ContentHash = record.DefinitionHash, GhBytes = gh, ImportedUtc = DateTime.UtcNow,
-                        Definition = sig,
+                        Signature = sig,
                         SourcePath = "(recovered from " + idef.Name + ")",
                     });
                     recovered++;

@@ -28,10 +28,10 @@ namespace ParamBlocks.Solver {
 
         private DefinitionDocument(GH_Document doc) {
             _doc = doc;
-            Definition = Read();
+            Signature = Read();
         }
 
-        public DefinitionSignature Definition { get; }
+        public DefinitionSignature Signature { get; }
         public bool IsValid => ValidationErrors.Count == 0;
         public GH_Document Document => _doc;
 
@@ -87,7 +87,7 @@ namespace ParamBlocks.Solver {
                     GH_IReader library = libraries.FindChunk("Library", i);
                     if (library == null) continue;
                     if (library.GetGuid("Id") == Guid.Empty) continue;
-                    Definition.Dependencies.Add(library.GetString("Name") + " " +
+                    Signature.Dependencies.Add(library.GetString("Name") + " " +
                         library.GetString("Version") + " (" + library.GetString("Author") + ", " +
                         library.GetGuid("Id") + ")");
                 }
@@ -324,14 +324,14 @@ namespace ParamBlocks.Solver {
                 return result;
             }
 
-            foreach (InputDefinition input in Definition.Inputs) {
+            foreach (InputDefinition input in Signature.Inputs) {
                 object value = input.Default;
                 if (values != null && values.TryGetValue(input.NickName, out object given) && given != null) value = given;
                 Bind(input, _inputs[input.NickName], value, result);
             }
             if (values != null)
                 foreach (string key in values.Keys)
-                    if (Definition.FindInput(key) == null)
+                    if (Signature.FindInput(key) == null)
                         result.Warnings.Add("unknown parameter '" + key + "' ignored");
 
             _doc.Enabled = true;

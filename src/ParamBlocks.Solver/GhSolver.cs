@@ -29,7 +29,7 @@ namespace ParamBlocks.Solver {
             }
             errors.AddRange(document.ValidationErrors);
             warnings?.AddRange(document.ValidationWarnings);
-            return document.Definition;
+            return document.Signature;
         }
 
         public SolveResult Solve(byte[] ghBytes, string contentHash, IReadOnlyDictionary<string, object> values)

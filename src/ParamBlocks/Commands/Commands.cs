@@ -112,7 +112,7 @@ namespace ParamBlocks.Commands
             var added = engine.ImportDefinition(bytes, path, errors, warnings);
             foreach (var w in warnings) RhinoApp.WriteLine("PBImport warning: " + w);
             if (added == null) { Report("PBImport", errors); return null; }
-            var sig2 = added.Definition;
+            var sig2 = added.Signature;
             RhinoApp.WriteLine(string.Format("{0} Parametric Block Definition \"{1}\" v{2} ({3}): {4} parameters, {5} outputs.",
                 engine.Registry.Definitions.Count > before ? "Imported" : "Already in the document:",
                 added.Name, added.Version, added.Units, sig2.Inputs.Count, sig2.Outputs.Count));

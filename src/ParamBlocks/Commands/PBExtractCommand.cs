@@ -24,21 +24,21 @@ namespace ParamBlocks.Commands
             if (instances.Count == 0) return Result.Cancel;
 
             var engine = ParamBlocksPlugin.Instance.EngineFor(doc);
-            var defs = instances.Select(i => PBEngine.ReadInstance(i, out _))
+            var names = instances.Select(i => PBEngine.ReadInstance(i, out _))
                                 .Where(r => r != null).Select(engine.ResolveDefinition).Where(d => d != null).Distinct()
                                 .SelectMany(d => engine.SignatureOf(d).GeometryInputs.Select(i => i.NickName)).Distinct().ToList();
-            if (defs.Count == 0) return CommandHelpers.Fail("These blocks have no geometry parameters.");
+            if (names.Count == 0) return CommandHelpers.Fail("These blocks have no geometry parameters.");
 
-            var param = defs[0];
-            if (defs.Count > 1 || mode == RunMode.Scripted)
+            var param = names[0];
+            if (names.Count > 1 || mode == RunMode.Scripted)
             {
                 var get = new GetString();
-                get.SetCommandPrompt("Geometry parameter to extract (" + string.Join(", ", defs) + ")");
+                get.SetCommandPrompt("Geometry parameter to extract (" + string.Join(", ", names) + ")");
                 if (get.GetLiteralString() != GetResult.String) return Result.Cancel;
                 var which = get.StringResult().Trim().Trim('"');
                 if (!string.Equals(which, "All", StringComparison.OrdinalIgnoreCase) && which.Length > 0)
                 {
-                    param = defs.FirstOrDefault(n => string.Equals(n, which, StringComparison.OrdinalIgnoreCase));
+                    param = names.FirstOrDefault(n => string.Equals(n, which, StringComparison.OrdinalIgnoreCase));
                     if (param == null) return CommandHelpers.Fail("No geometry parameter '" + which + "'.");
                 }
                 else param = null;    // All

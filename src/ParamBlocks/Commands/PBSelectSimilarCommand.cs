@@ -45,8 +45,8 @@ public class PBSelectSimilarCommand : Command
             break;
         }
 
-        var engine = ParamBlocksPlugin.Instance;
-        List<Guid> ids = engine.EngineFor(doc).FindSimilar(go.Object(0).ObjectId, same.CurrentValue, StateValues[stateChoice]);
+        var plugin = ParamBlocksPlugin.Instance;
+        List<Guid> ids = plugin.EngineFor(doc).FindSimilar(go.Object(0).ObjectId, same.CurrentValue, StateValues[stateChoice]);
         doc.Objects.UnselectAll();
         int selected = doc.Objects.Select(ids);
         RhinoApp.WriteLine("Selected {0} block(s).", selected);

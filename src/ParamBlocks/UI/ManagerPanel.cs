@@ -283,7 +283,7 @@ namespace ParamBlocks.UI
       }
 
       var f = row.Record;
-      var signature = f.Definition ?? Engine.SignatureOf(f);
+      var signature = f.Signature ?? Engine.SignatureOf(f);
 
       var table = new TableLayout { Spacing = new Size(10, 3), Padding = new Padding(14, 2, 0, 2) };
       table.Rows.Add(new TableRow(Header("Name"), Header("Type"), new TableCell(Header("Description"), true)));

@@ -45,7 +45,7 @@ internal static class RhinoIcons
         var key = name + (Dark ? "|dark" : "");
         if (s_cache.TryGetValue(key, out var hit)) return hit;
 
-        // Une sintaxis SVG no soportada no puede tumbar el resto de la extension.
+        // An SVG syntax that is not supported must not bring down the rest of the extension.
         Eto.Drawing.Image? icon = null;
         try
         {
