@@ -25,8 +25,8 @@ namespace ParamBlocks.Commands
 
             var engine = ParamBlocksPlugin.Instance.EngineFor(doc);
             var names = instances.Select(i => PBEngine.ReadInstance(i, out _))
-                                .Where(r => r != null).Select(engine.ResolveDefinition).Where(d => d != null).Distinct()
-                                .SelectMany(d => engine.SignatureOf(d).GeometryInputs.Select(i => i.NickName)).Distinct().ToList();
+                                 .Where(r => r != null).Select(engine.ResolveDefinition).Where(d => d != null).Distinct()
+                                 .SelectMany(d => engine.SignatureOf(d).GeometryInputs.Select(i => i.NickName)).Distinct().ToList();
             if (names.Count == 0) return CommandHelpers.Fail("These blocks have no geometry parameters.");
 
             var param = names[0];
