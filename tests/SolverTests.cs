@@ -106,6 +106,20 @@ public class SolverTests
         var unknown = document.Solve(new Dictionary<string, object> { ["Style"] = "Oval", ["Extra"] = 1 });
         Assert.Contains("Style: unknown choice 'Oval', using Round", unknown.Warnings);
         Assert.Contains("unknown parameter 'Extra' ignored", unknown.Warnings);
+
+        var notes = DefinitionDocument.Load(Sample(d =>
+        {
+            var list = new Param_String { NickName = "Notes" };
+            list.SetPersistentData("a", "b");
+            var echo = new Param_String { NickName = "Echo" };
+            AddTo(d, "PB:IN", list);
+            AddTo(d, "PB:OUT", echo);
+            echo.AddSource(list);
+        }));
+        string[] Echoed(object value) => notes.Solve(new Dictionary<string, object> { ["Notes"] = value }).Messages.Skip(1).ToArray();
+        Assert.Equal(new[] { "x", "y" }, Echoed(new[] { "x", "y" }));
+        Assert.Equal(new[] { "c" }, Echoed("c"));
+        Assert.Equal(new[] { "a", "b" }, Echoed("a"));
     }
 
     [Fact]

@@ -23,6 +23,8 @@ namespace ParamBlocks.Solver {
         private readonly List<IGH_Param> _outputs = new List<IGH_Param>();
         private readonly List<IGH_Param> _messages = new List<IGH_Param>();
         private readonly HashSet<Guid> _upstream = new HashSet<Guid>();
+        private readonly Dictionary<string, object[]> _internalised =
+            new Dictionary<string, object[]>(StringComparer.Ordinal);
         public List<string> ValidationErrors { get; } = new List<string>();
         public List<string> ValidationWarnings { get; } = new List<string>();
 
@@ -149,6 +151,8 @@ namespace ParamBlocks.Solver {
                     if ((obj as IGH_Param)?.SourceCount > 0)
                         ValidationErrors.Add("PB:IN: input '" + input.NickName + "' has wires into it");
                     _inputs[input.NickName] = obj;
+                    if (input.IsList && input.Kind != InputKind.Geometry)
+                        _internalised[input.NickName] = PersistentParams.Read((IGH_Param)obj).ToArray<object>();
                     inputs.Add(input);
                 }
             }
@@ -327,6 +331,8 @@ namespace ParamBlocks.Solver {
             foreach (InputDefinition input in Signature.Inputs) {
                 object value = input.Default;
                 if (values != null && values.TryGetValue(input.NickName, out object given) && given != null) value = given;
+                // A parameter with several internalised values keeps them all at its default.
+                if (_internalised.TryGetValue(input.NickName, out object[] items) && items.Length > 1 && Equals(value, input.Default)) value = items;
                 Bind(input, _inputs[input.NickName], value, result);
             }
             if (values != null)
@@ -404,7 +410,7 @@ namespace ParamBlocks.Solver {
                     param.ExpireSolution(false);
                     return;
                 }
-                PersistentParams.Write(param, new object[] { value });
+                PersistentParams.Write(param, value is string || !(value is System.Collections.IEnumerable sequence) ? new[] { value } : sequence.Cast<object>());
                 param.ExpireSolution(false);
                 return;
             }
