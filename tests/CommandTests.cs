@@ -26,6 +26,8 @@ public class CommandTests
         var broken = Host.SampleFile(d => d.Objects.Remove(d.Objects.First(o => o.NickName == "PB:OUT")), "Broken.gh");
         Assert.Contains("PBImport error: missing group PB:OUT", Host.Run($"_-PBImport \"{broken}\""));
         Assert.Single(Host.Engine.Registry.Definitions);
+        var embedded = new DefinitionRecord { GhBytes = File.ReadAllBytes(broken), ContentHash = Hashing.DefinitionHash(File.ReadAllBytes(broken)) };
+        for (var i = 0; i < 2; i++) Assert.Throws<InvalidOperationException>(() => Host.Engine.SignatureOf(embedded));
     }
 
     [Fact]
@@ -163,6 +165,11 @@ public class CommandTests
         Assert.Equal(computed, Host.Box(block).Max);
         Host.Select(block.Id);
         Assert.Contains("Regenerated 1 blocks", Host.Run("_PBRegenerate"));
+
+        Host.Engine.Registry.Remove(Host.Engine.Registry.Definitions[0]);
+        block.InstanceDefinition.UserDictionary.Remove("pb");
+        Assert.Contains("is not in this document", Host.Run("_PBRegenerate"));
+        Assert.Equal(("Sample", "1", "missing-definition"), (block.Attributes.GetUserString("PB.Definition"), block.Attributes.GetUserString("PB.Version"), block.Attributes.GetUserString("PB.State")));
     }
 
     [Fact]

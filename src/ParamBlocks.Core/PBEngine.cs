@@ -110,10 +110,10 @@ namespace ParamBlocks.Core
         {
             if (definition.Signature != null) return definition.Signature;
             var errors = new List<string>();
-            definition.Signature = _solver.Inspect(definition.GhBytes, definition.ContentHash, errors);
-            if (definition.Signature is null || errors.Count > 0)
+            var signature = _solver.Inspect(definition.GhBytes, definition.ContentHash, errors);
+            if (signature is null || errors.Count > 0)
                 throw new InvalidOperationException($"embedded Parametric Block Definition {definition} is invalid: " + string.Join("; ", errors));
-            return definition.Signature;
+            return definition.Signature = signature;
         }
 
         // ---------------------------------------------------------------- adoption records
@@ -740,12 +740,15 @@ namespace ParamBlocks.Core
         /// </summary>
         public static void WriteRecord(ObjectAttributes attr, DefinitionRecord definition, InstanceRecord rec)
         {
+            // without its definition, the block keeps the definition keys it was written with
+            var name = definition?.Name ?? attr.GetUserString("PB.Definition");
+            var version = definition?.Version.ToString(CultureInfo.InvariantCulture) ?? attr.GetUserString("PB.Version");
             RemoveRecord(attr);
             attr.UserDictionary.Set("pb", rec.ToDictionary());
-            if (definition != null)
+            if (name != null)
             {
-                attr.SetUserString("PB.Definition", definition.Name);
-                attr.SetUserString("PB.Version", definition.Version.ToString(CultureInfo.InvariantCulture));
+                attr.SetUserString("PB.Definition", name);
+                attr.SetUserString("PB.Version", version);
             }
             foreach (var kv in rec.Params.OrderBy(k => k.Key, StringComparer.Ordinal))
             {
