@@ -150,6 +150,13 @@ public sealed class RhinoSession : System.Runtime.Loader.AssemblyLoadContext
     object Call(string type, string method, params object[] args) => _rhino.GetType(type)!.GetMethod(method)!.Invoke(null, args);
 
     public void Idle() => Call("Rhino.RhinoApp", "RaiseIdle");
+    /// <summary>From now on an idle pass also comes inside the command that adds an object.</summary>
+    public void IdleWhileAddingObjects()
+    {
+        var added = _rhino.GetType("Rhino.RhinoDoc")!.GetEvent("AddRhinoObject")!;
+        added.AddEventHandler(null, Delegate.CreateDelegate(added.EventHandlerType!, this, GetType().GetMethod(nameof(OnAdded), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!));
+    }
+    void OnAdded(object sender, EventArgs e) => Idle();
     public void Run(string script) => Call("Rhino.RhinoApp", "RunScript", script, true);
     public bool GrasshopperLoaded => (bool)Call("Rhino.RhinoApp", "IsPlugInLoaded", "Grasshopper");
 }
@@ -164,6 +171,9 @@ public class StartupTests
         early.Idle();
         Assert.False(early.GrasshopperLoaded);
         Thread.Sleep(1100);
+        early.IdleWhileAddingObjects();
+        early.Run("_Point 0,0,0");
+        Assert.False(early.GrasshopperLoaded);
         early.Idle();
         late.Idle();
         Assert.True(early.GrasshopperLoaded);

@@ -111,13 +111,25 @@ public class ScreenTests
         var grid = Find<GridView>(panel);
         grid.SelectedRow = 0;
         Assert.Contains("Editing \"Sample\" in Grasshopper", CaptureTool(panel, "Edit in Grasshopper"));
-        var file = Path.Combine(GrasshopperEditor.WorkingFolder, "Sample.gh");
-        Assert.Equal(file, Grasshopper.Instances.ActiveCanvas.Document.FilePath);
+        var file = Grasshopper.Instances.ActiveCanvas.Document.FilePath;
+        Assert.True(file.StartsWith(GrasshopperEditor.WorkingFolder) && file.EndsWith("Sample.gh"));
 
+        var other = RhinoDoc.Create(null);
+        Import();
+        var otherGrid = Find<GridView>((ManagerPanel)Panels.GetPanel(ManagerPanel.PanelId, other));
+        otherGrid.SelectedRow = 0;
+        Menu(otherGrid, "Edit in Grasshopper");
+        var otherFile = Grasshopper.Instances.ActiveCanvas.Document.FilePath;
+        Assert.NotEqual(file, otherFile);
+        other.Dispose();
+        RhinoDoc.ActiveDoc = doc;
+
+        File.SetLastWriteTimeUtc(otherFile, DateTime.UtcNow.AddSeconds(2));
         File.WriteAllText(file, File.ReadAllText(file).Replace("version: 1", "version: 2"));
         File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddSeconds(2));
         var said = "";
         for (var i = 0; i < 100 && !said.Contains("was saved in Grasshopper"); i++) { Thread.Sleep(50); said += Host.Run(""); }
+        Assert.Single(said.Split('\n'), l => l.Contains("was saved in Grasshopper"));
         Assert.Contains("\"Sample\" was saved in Grasshopper.", Texts(panel));
         Click(panel, "Dismiss");
         Assert.DoesNotContain("\"Sample\" was saved in Grasshopper.", Texts(panel));
@@ -346,6 +358,12 @@ public class ScreenTests
         size.Value = 4;
         size.RaiseKeyDown(Keys.Enter);
         Assert.Equal(4.0, Size());
+        size.RaiseKeyDown(Keys.None);
+        size.Value = 3;
+        size.RaiseKeyDown(Keys.Down);
+        size.Value = 2;
+        size.RaiseLostFocus();
+        Assert.Equal(2.0, Size());
         Host.Select(block.Id);
         Host.Run("_-PBSet Size 1");
         size.RaiseLostFocus();

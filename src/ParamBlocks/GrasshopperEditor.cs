@@ -31,6 +31,20 @@ namespace ParamBlocks
             public bool Saved;
         }
 
+        static GrasshopperEditor()
+        {
+            // a closed document's sessions end, and their watchers with them
+            RhinoDoc.CloseDocument += (sender, e) =>
+            {
+                foreach (Session s in s_sessions.Where(x => x.Doc == e.Document.RuntimeSerialNumber).ToList())
+                {
+                    if (s.Watcher != null)
+                        s.Watcher.Dispose();
+                    s_sessions.Remove(s);
+                }
+            };
+        }
+
         /// <summary>fires when the user saves the definition in GH, on the UI thread</summary>
         public static event Action<uint, Guid> SavedInGrasshopper;
 
@@ -53,10 +67,12 @@ namespace ParamBlocks
                     Doc = doc.RuntimeSerialNumber,
                     DefinitionId = def.Id,
                     Name = def.Name,
-                    Path = Path.Combine(WorkingFolder, safe + ".gh"),
+                    // a folder of its own, so same-named definitions never share a file
+                    Path = Path.Combine(WorkingFolder, doc.RuntimeSerialNumber + "-" + def.Id.ToString("N"), safe + ".gh"),
                 };
                 s_sessions.Add(s);
             }
+            Directory.CreateDirectory(Path.GetDirectoryName(s.Path));
             // write the bundled version unless GH saved an edit that has not been taken yet
             if (!s.Saved)
                 File.WriteAllBytes(s.Path, def.GhBytes);

@@ -50,10 +50,10 @@ namespace ParamBlocks
                 _warmUpAfter = DateTime.UtcNow.AddSeconds(1);
             RhinoApp.Idle += (s, e) =>
             {
-                if (DateTime.UtcNow < _warmUpAfter)
+                if (DateTime.UtcNow < _warmUpAfter || Command.InCommand())
                     return;
                 _warmUpAfter = DateTime.MaxValue;
-                if (!_solver.IsLoaded && !Command.InCommand())
+                if (!_solver.IsLoaded)
                     _solver.WarmUp();
             };
             Panels.RegisterPanel(this, typeof(ManagerPanel), "Parametric Blocks",

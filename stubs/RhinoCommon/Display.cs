@@ -34,12 +34,14 @@ namespace Rhino.Display
 
         public void DrawInstanceDefinition(InstanceDefinition instanceDefinition, Transform xform)
         {
-            foreach (var member in instanceDefinition.GetObjects())
-            {
-                var g = member.Geometry.Duplicate();
-                g.Transform(xform);
-                Drawn.Add(g);
-            }
+            foreach (var member in instanceDefinition.GetObjects()) DrawObject(member, xform);
+        }
+
+        public void DrawObject(RhinoObject rhinoObject, Transform xform)
+        {
+            var g = rhinoObject.Geometry.Duplicate();
+            g.Transform(xform);
+            Drawn.Add(g);
         }
     }
 

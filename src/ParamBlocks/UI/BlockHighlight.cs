@@ -17,6 +17,7 @@ namespace ParamBlocks.UI
     {
         readonly HashSet<Guid> _ids = new HashSet<Guid>();
         readonly List<GeometryBase> _geometry = new List<GeometryBase>();
+        readonly List<(RhinoObject Member, Transform Xform)> _others = new List<(RhinoObject, Transform)>();
         BoundingBox _box = BoundingBox.Empty;
 
         public static readonly Color Edge = Color.FromArgb(255, 214, 237);
@@ -42,8 +43,11 @@ namespace ParamBlocks.UI
                     GeometryBase g = member.Geometry.Duplicate();
                     if (!g.Transform(b.InstanceXform))
                         continue;
-                    // extrusions are drawn as breps
-                    _geometry.Add(g is Extrusion e ? e.ToBrep() : g);
+                    // extrusions are drawn as breps; what has no highlight is drawn as it is
+                    if (g is Extrusion || g is Brep || g is Mesh || g is Curve || g is Rhino.Geometry.Point)
+                        _geometry.Add(g is Extrusion e ? e.ToBrep() : g);
+                    else
+                        _others.Add((member, b.InstanceXform));
                     _box.Union(g.GetBoundingBox(true));
                 }
             }
@@ -54,6 +58,7 @@ namespace ParamBlocks.UI
         {
             _ids.Clear();
             _geometry.Clear();
+            _others.Clear();
             _box = BoundingBox.Empty;
             Enabled = false;
         }
@@ -91,6 +96,8 @@ namespace ParamBlocks.UI
                         break;
                 }
             }
+            foreach ((RhinoObject member, Transform xform) in _others)
+                e.Display.DrawObject(member, xform);
         }
     }
 }

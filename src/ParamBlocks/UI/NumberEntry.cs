@@ -16,7 +16,12 @@ internal sealed class NumberEntry
     /// <summary>True when the change commits now; a typed value waits for <see cref="Finish"/>.</summary>
     public bool ValueChanged(double value)
     {
-        if (!_typing) return true;
+        if (!_typing)
+        {
+            // a step replaces what was typed before it
+            _pending = false;
+            return true;
+        }
         _pending = true;
         _value = value;
         return false;
