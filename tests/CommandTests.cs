@@ -26,7 +26,8 @@ public class CommandTests
         var broken = Host.SampleFile(d => d.Objects.Remove(d.Objects.First(o => o.NickName == "PB:OUT")), "Broken.gh");
         Assert.Contains("PBImport error: missing group PB:OUT", Host.Run($"_-PBImport \"{broken}\""));
         Assert.Single(Host.Engine.Registry.Definitions);
-        var embedded = new DefinitionRecord { GhBytes = File.ReadAllBytes(broken), ContentHash = Hashing.DefinitionHash(File.ReadAllBytes(broken)) };
+        var brokenBytes = File.ReadAllBytes(broken);
+        var embedded = new DefinitionRecord { GhBytes = brokenBytes, ContentHash = Hashing.DefinitionHash(brokenBytes) };
         for (var i = 0; i < 2; i++) Assert.Throws<InvalidOperationException>(() => Host.Engine.SignatureOf(embedded));
     }
 

@@ -154,9 +154,9 @@ public sealed class RhinoSession : System.Runtime.Loader.AssemblyLoadContext
     public void IdleWhileAddingObjects()
     {
         var added = _rhino.GetType("Rhino.RhinoDoc")!.GetEvent("AddRhinoObject")!;
-        added.AddEventHandler(null, Delegate.CreateDelegate(added.EventHandlerType!, this, GetType().GetMethod(nameof(OnAdded), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!));
+        added.AddEventHandler(null, Delegate.CreateDelegate(added.EventHandlerType!, this, GetType().GetMethod(nameof(OnAdded))!));
     }
-    void OnAdded(object sender, EventArgs e) => Idle();
+    public void OnAdded(object sender, EventArgs e) => Idle();
     public void Run(string script) => Call("Rhino.RhinoApp", "RunScript", script, true);
     public bool GrasshopperLoaded => (bool)Call("Rhino.RhinoApp", "IsPlugInLoaded", "Grasshopper");
 }
